@@ -14,7 +14,7 @@ public sealed class AppSettings
     public string Language { get; set; } = "zh-CN";
     public string Theme { get; set; } = "glass-dark";
     public DockEdge DefaultDockEdge { get; set; } = DockEdge.None;
-    public WindowDisplayMode DisplayMode { get; set; } = WindowDisplayMode.Full;
+    public WindowDisplayMode DisplayMode { get; set; } = WindowDisplayMode.Standard;
     public bool AutoHideWhenDocked { get; set; } = false;
     public int CollapseDelayMs { get; set; } = 350;
     public int ExpandDelayMs { get; set; } = 80;

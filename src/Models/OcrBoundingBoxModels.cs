@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CynoTra.Services;
 
 namespace CynoTra.Models;
 

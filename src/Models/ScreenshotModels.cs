@@ -14,7 +14,24 @@ public enum ScreenshotFrameStyle
 {
   None,
   OuterBorder,
-  Callout
+  Callout,
+  Minimal,
+  Card,
+  Elevated
+}
+
+/// <summary>
+/// What the screenshot overlay was closed with. None is the default when it closes without a choice.
+/// </summary>
+public enum ScreenshotAction
+{
+  None = 0,
+  Cancel,
+  CloseOnly,
+  CopyToClipboard,
+  ArchiveToScreenshotCache,
+  SaveToLibraryAndCopy,
+  SavePngFile
 }
 
 /// <summary>

@@ -15,6 +15,16 @@ namespace CynoTra.Services {
         public const string EnUs = "en-US";
 
         /// <summary>
+        /// Named constants for keys that code passes to T; each value is the key itself.
+        /// </summary>
+        public static class StrKey {
+            public const string BtnMergeImport = "Str_BtnMergeImport";
+            public const string BtnReplaceImport = "Str_BtnReplaceImport";
+            public const string PromptTitle = "Str_PromptTitle";
+            public const string MsgClearConfirm = "Str_MsgClearConfirm";
+        }
+
+        /// <summary>
         /// The interface starts in Chinese until SetLanguage is called with "en-US".
         /// </summary>
         private static string _currentLanguage = ZhCn;

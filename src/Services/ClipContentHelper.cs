@@ -120,8 +120,8 @@ namespace CynoTra.Services
             var bytes = EncodeUnicodeClipboardBytes(text);
             var formats = new List<ClipFormatData>{
                 new ClipFormatData{
-                    FormatId  = ClipboardFormatIds.CF_UNICODETEXT,
-                    FormatName = ClipboardFormatIds.ResolveStandardName(ClipboardFormatIds.CF_UNICODETEXT),
+                    FormatId  = ClipboardFormatIds.UnicodeText,
+                    FormatName = ClipboardFormatIds.ResolveStandardName(ClipboardFormatIds.UnicodeText),
                     IsCustom  = false,
                     RawData   = bytes
                 }
@@ -137,7 +137,7 @@ namespace CynoTra.Services
             // TotalBytes includes the terminator, so it is always 2 bytes more than twice the text
             // length.
             return new TextPayloadResult(
-                LooksLikeCode(text) ? ClipContentType.Code : ClipContentType.PlainText,
+                LooksLikeCode(text) ? ClipContentType.Code : ClipContentType.Text,
                 BuildTextPreview(text),
                 ComputeTextHash(text),
                 bytes.Length,

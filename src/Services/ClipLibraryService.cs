@@ -126,7 +126,7 @@ namespace CynoTra.Services
             LibraryChanged?.Invoke(this, System.EventArgs.Empty);
         }
 
-        public (long apps, long items, long bytes) GetStats() => _repository.GetStats();
+        public (long totalItems, long pinnedItems, long dbFileBytes) GetStats() => _repository.GetStats();
 
         public void ExportSingleFileBackup(string destinationPath) => _repository.ExportSingleFileBackup(destinationPath);
 

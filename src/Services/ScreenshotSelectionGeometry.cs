@@ -169,3 +169,21 @@ public static class ScreenshotSelectionGeometry
         return new SelectionBounds(minX, minY, maxX - minX, maxY - minY);
     }
 }
+
+/// <summary>
+/// What a press on the selection does: start a new one, move it, or resize one edge or corner.
+/// </summary>
+public enum SelectionDragMode
+{
+    None = 0,
+    NewSelection,
+    MoveSelection,
+    ResizeN,
+    ResizeS,
+    ResizeW,
+    ResizeE,
+    ResizeNW,
+    ResizeNE,
+    ResizeSW,
+    ResizeSE
+}

@@ -1112,6 +1112,11 @@ var legacyIds = new List<long>();
             }
 
             var newSortOrder = GetMinSortOrder(conn, tx) - 1000;
+            // Initialize reads 0 as "not yet placed" and would move the item to the bottom.
+            if (newSortOrder == 0)
+            {
+                newSortOrder = -1000;
+            }
             using (var update = conn.CreateCommand())
             {
                 update.Transaction = tx;

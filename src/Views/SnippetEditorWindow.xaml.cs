@@ -38,9 +38,9 @@ public partial class SnippetEditorWindow : Window
             TitleTextBox.Text = editingItem.Title ?? string.Empty;
             NoteTextBox.Text = editingItem.Note ?? string.Empty;
 
-            // Relies on enum order: every content type up to and including Link counts as editable
-            // text, so text-like types must stay at or before Link.
-            _isContentEditable = editingItem.ContentType <= ClipContentType.Link;
+            // Relies on enum order: every content type up to and including Code counts as editable
+            // text, so text-like types must stay at or before Code.
+            _isContentEditable = editingItem.ContentType <= ClipContentType.Code;
             // Non-text items may have no PlainText, so PreviewText is shown read-only instead.
             ContentTextBox.Text = editingItem.PlainText ?? editingItem.PreviewText;
             ContentTextBox.IsReadOnly = !_isContentEditable;

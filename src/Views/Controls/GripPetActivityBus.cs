@@ -408,3 +408,18 @@ public static class GripPetActivityBus
     private static GripPetGlowKind? _activeMilestoneGlow;
     private static long _lastMilestoneKeepAliveUtcMs;
 }
+
+/// <summary>
+/// The glow a bus interaction raises. Feed* kinds glow warm, the others cool; never persisted.
+/// </summary>
+public enum GripPetGlowKind
+{
+    FeedStep,
+    FeedSatisfied,
+    FeedFullMilestone,
+    FeedBurst,
+    PetStep,
+    PetSatisfied,
+    PetBlissMilestone,
+    CopyFlash
+}
