@@ -17,6 +17,7 @@ public partial class App : Application
 {
     private SingleInstanceGuard? _guard;
     private SqliteClipRepository? _repository;
+    private GripPetGrowthService? _gripPetGrowth;
 
     /// <summary>
     /// %LOCALAPPDATA%\CynoTra: the database, and the pets and screenshot cache folders beside it.
@@ -52,6 +53,10 @@ public partial class App : Application
         var settingsStore = new AppSettingsStore(_repository);
         LocalizationBridge.Initialize(settingsStore.Current.Language);
         var library = new ClipLibraryService(_repository, settingsStore);
+        // The catalog and the growth profiles share one folder.
+        var petsDirectory = Path.Combine(DataDirectory, "pets");
+        var gripPetCatalog = new GripPetCatalogService(petsDirectory);
+        _gripPetGrowth = new GripPetGrowthService(petsDirectory);
     }
 
     /// <summary>
@@ -69,6 +74,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _gripPetGrowth?.Flush();
         _repository?.Dispose();
         // The guard releases its mutex on the thread that acquired it: this UI thread.
         _guard?.Dispose();

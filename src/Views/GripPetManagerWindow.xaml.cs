@@ -206,7 +206,7 @@ namespace CynoTra.Views
             if (snap.IsAppIconUnlocked)
             {
                 AppIconActionBtn.IsEnabled = true;
-                AppIconActionBtn.Content = T("Str_BtnAppIconSet");
+                AppIconActionBtn.Content = T("Str_PetMenuUseAsAppIcon");
                 AppIconActionBtn.ClearValue(BackgroundProperty);
                 AppIconActionBtn.ClearValue(BorderBrushProperty);
                 AppIconActionBtn.ClearValue(ForegroundProperty);
@@ -354,7 +354,7 @@ namespace CynoTra.Views
                     HorizontalAlignment = HorizontalAlignment.Right,
                     VerticalAlignment = VerticalAlignment.Top,
                     Cursor = Cursors.Hand,
-                    ToolTip = T("Str_BtnDeleteCustom")
+                    ToolTip = T("Str_BtnDeletePet")
                 };
                 deleteButton.Click += (_, e) =>
                 {
@@ -363,7 +363,7 @@ namespace CynoTra.Views
                     {
                         if (string.Equals(_settingsStore.Current.AppIconPetId, pet.Id, StringComparison.OrdinalIgnoreCase))
                         {
-                            _appIconCoordinator?.TrySetAppIconPet(null, out _);
+                            _appIconCoordinator?.TrySetAppIconPet(null, out string _);
                         }
 
                         if (string.Equals(_settingsStore.Current.GripPetId, pet.Id, StringComparison.OrdinalIgnoreCase))
@@ -458,7 +458,7 @@ namespace CynoTra.Views
         {
             var openDialog = new OpenFileDialog
             {
-                Title = T("Str_Btn502pet"),
+                Title = T("Str_BtnImportPet"),
                 Filter = T("Str_Pet502ImportFilter")
             };
             if (openDialog.ShowDialog(this) == true)

@@ -324,7 +324,7 @@ public partial class AppleGlowOverlayControl
         }
 
         // Feed kinds use the warm palette; every other kind uses nebula.
-        var useWarm = kind is GripPetGlowKind.FeedStep or GripPetGlowKind.FeedBurst or GripPetGlowKind.FeedFullMilestone;
+        var useWarm = kind is GripPetGlowKind.FeedStep or GripPetGlowKind.FeedSatisfied or GripPetGlowKind.FeedBurst or GripPetGlowKind.FeedFullMilestone;
         ApplyBrush(useWarm ? _warmPrismBrush : _nebulaPrismBrush);
         SyncClipAndSpread();
         SyncLayerOpacitiesForTheme();
