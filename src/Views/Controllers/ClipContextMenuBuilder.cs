@@ -57,6 +57,19 @@ public static class ClipContextMenuBuilder
         allItem.Click += (_, _) => onSelectScope(ViewScopeMode.AllHistory);
         menu.Items.Add(allItem);
 
+        // Only the Standard panel lists screenshots; the strips show clips alone.
+        if (viewModel.DisplayMode == WindowDisplayMode.Standard)
+        {
+            var capturesItem = new MenuItem
+            {
+                Header = viewModel.ScopeMode == ViewScopeMode.ScreenshotHistory
+                    ? AppLocalization.T("Str_MenuScreenshotsChecked")
+                    : AppLocalization.T("Str_TabScreenshots")
+            };
+            capturesItem.Click += (_, _) => onSelectScope(ViewScopeMode.ScreenshotHistory);
+            menu.Items.Add(capturesItem);
+        }
+
         menu.Items.Add(new Separator());
 
         foreach (var app in viewModel.KnownApps)

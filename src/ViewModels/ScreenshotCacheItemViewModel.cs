@@ -1,0 +1,46 @@
+using System;
+using System.Globalization;
+using System.Windows.Media.Imaging;
+using CynoTra.Models;
+using CynoTra.Services;
+
+namespace CynoTra.ViewModels
+{
+    /// <summary>
+    /// One card of the screenshot cache list. The texts are computed once from the entry, so a
+    /// language change needs a new instance (MainViewModel.RefreshScreenshotCache rebuilds them).
+    /// </summary>
+    public sealed class ScreenshotCacheItemViewModel
+    {
+        /// <summary>Cache entry id, as GetEntry and Delete take it.</summary>
+        public string Id { get; }
+        public bool IsFavorite { get; }
+        public string FavoriteIcon => IsFavorite ? "★" : "☆";
+        public string FavoriteTooltip => IsFavorite ? AppLocalization.T("Str_FavoriteRemove") : AppLocalization.T("Str_FavoriteAdd");
+
+        /// <summary>Decoded thumbnail; null when the cache has no thumbnail bytes or they do not decode.</summary>
+        public BitmapImage? Thumbnail { get; }
+        public bool HasThumbnail => Thumbnail != null;
+
+        /// <summary>The captured app's name, or the desktop label when the capture had no target app.</summary>
+        public string AppName { get; }
+        /// <summary>Pixel size and file size, for example "1920 × 1080 px · 1.2 MB".</summary>
+        public string SizeText { get; }
+        /// <summary>Capture time in local time.</summary>
+        public string CapturedAtText { get; }
+        /// <summary>"App · time", the same header line the screenshot editor shows.</summary>
+        public string RowText { get; }
+
+        public ScreenshotCacheItemViewModel(ScreenshotCacheEntry entry, byte[]? thumbnailPngBytes)
+        {
+            Id = entry.Id;
+            IsFavorite = entry.IsFavorite;
+            Thumbnail = ImageHelper.FromPngBytes(thumbnailPngBytes);
+            AppName = string.IsNullOrWhiteSpace(entry.TargetAppName) ? AppLocalization.T("Str_ShotCacheDesktopTarget") : entry.TargetAppName;
+            SizeText = $"{entry.PixelWidth} × {entry.PixelHeight} px · {ClipContentHelper.FormatBytes(entry.TotalBytes)}";
+            CapturedAtText = DateTimeOffset.FromUnixTimeMilliseconds(entry.CapturedAtUtc).ToLocalTime()
+                .ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            RowText = $"{AppName} · {CapturedAtText}";
+        }
+    }
+}
