@@ -117,7 +117,7 @@ namespace CynoTra.Views
 
             _edgeDock.StateChanged += (_, state) =>
             {
-                CollapsedHandleControl.SetState(state.Collapsed, state.Edge);
+                CollapsedHandleControl.SetState(state.IsCollapsed, state.Edge);
             };
 
             _dragController.DragCompleted += (_, _) =>
@@ -515,7 +515,7 @@ namespace CynoTra.Views
         {
             var menu = ClipContextMenuBuilder.BuildAppSelectorMenu(
                 _viewModel,
-                followCurrentApp: () =>
+                onEnableAutoFollow: () =>
                 {
                     // Following the current app is persisted to settings; picking a specific app
                     // below changes only the view model.
@@ -524,14 +524,14 @@ namespace CynoTra.Views
                     if (_foregroundTracker.CurrentApp != null)
                         _viewModel.SetActiveApp(_foregroundTracker.CurrentApp, refresh: true);
                 },
-                selectScope: scope => _viewModel.ScopeMode = scope,
-                selectApp: app =>
+                onSelectScope: scope => _viewModel.ScopeMode = scope,
+                onSelectSpecificApp: app =>
                 {
                     _viewModel.IsAutoFollowEnabled = false;
                     _viewModel.ScopeMode = ViewScopeMode.CurrentApp;
                     _viewModel.SetActiveApp(app, refresh: true);
                 },
-                setOpen: open => _isContextMenuOpen = open);
+                onOpenStateChanged: open => _isContextMenuOpen = open);
             menu.PlacementTarget = placementTarget;
             menu.IsOpen = true;
         }
@@ -568,7 +568,7 @@ namespace CynoTra.Views
                 _gripPetGrowth,
                 Settings.GripPetId,
                 Settings.AppIconPetId,
-                onSelectPet: petId =>
+                onToggleAppIcon: petId =>
                 {
                     // A toast appears only when the pet was set and a non-empty message came back.
                     if (_appIconCoordinator.TrySetAppIconPet(petId, out var toast) && !string.IsNullOrEmpty(toast))
@@ -576,8 +576,8 @@ namespace CynoTra.Views
                         ShowSoftToast(toast);
                     }
                 },
-                onOpenManager: OpenGripPetManagerDialog,
-                setOpen: open => _isContextMenuOpen = open);
+                onManagePets: OpenGripPetManagerDialog,
+                onOpenStateChanged: open => _isContextMenuOpen = open);
             menu.PlacementTarget = placementTarget;
             menu.IsOpen = true;
         }
@@ -586,8 +586,8 @@ namespace CynoTra.Views
         {
             var menu = ClipContextMenuBuilder.BuildClipItemMenu(
                 vm,
-                copyFormatted: async (item, plain) => await CopyItemToClipboardAsync(item, plain),
-                updateFromClipboard: item =>
+                onCopy: async (item, plain) => await CopyItemToClipboardAsync(item, plain),
+                onReplaceWithClipboard: item =>
                 {
                     if (_clipboardCoordinator.ReplaceItemWithCurrentClipboard(item.Id))
                     {
@@ -599,24 +599,24 @@ namespace CynoTra.Views
                         ShowToast(AppLocalization.T("Str_ToastClipboardEmpty"));
                     }
                 },
-                moveToTop: item =>
+                onMoveToTop: item =>
                 {
                     _viewModel.MoveItemToTop(item);
                     ShowSoftToast(AppLocalization.T("Str_ToastMovedToTop"));
                 },
-                moveToBottom: item =>
+                onMoveToBottom: item =>
                 {
                     _viewModel.MoveItemToBottom(item);
                     ShowSoftToast(AppLocalization.T("Str_ToastMovedToBottom"));
                 },
-                edit: OpenEditDialog,
-                setPinScope: (item, scope) =>
+                onEdit: OpenEditDialog,
+                onToggleGlobal: (item, scope) =>
                 {
                     _library.SetPinScope(item.Id, scope);
                     _viewModel.RefreshItems();
                 },
-                delete: _viewModel.DeleteItem,
-                setOpen: open => _isContextMenuOpen = open);
+                onDelete: _viewModel.DeleteItem,
+                onOpenStateChanged: open => _isContextMenuOpen = open);
 
             menu.PlacementTarget = placementTarget;
             menu.IsOpen = true;

@@ -20,7 +20,7 @@ namespace CynoTra.Views.Controls
             _reorderHelper = new ClipItemReorderHelper(
                 ClipItemsControl,
                 isHorizontal: true,
-                onReorderCompleted: ids => ItemsReordered?.Invoke(this, ids));
+                onReordered: ids => ItemsReordered?.Invoke(this, ids));
         }
 
         // chrome events
@@ -35,7 +35,7 @@ namespace CynoTra.Views.Controls
 
         // item events
         public event EventHandler<ClipItemViewModel> ItemClicked;
-        public event EventHandler<(FrameworkElement Element, ClipItemViewModel Chip)> ItemContextMenuRequested;
+        public event EventHandler<(FrameworkElement Target, ClipItemViewModel Item)> ItemContextMenuRequested;
         public event EventHandler<IReadOnlyList<long>> ItemsReordered;
 
         // resize events

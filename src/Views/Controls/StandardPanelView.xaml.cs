@@ -41,7 +41,7 @@ namespace CynoTra.Views.Controls
         public event EventHandler<ClipContentType?>? TypeFilterChanged;
 
         public event EventHandler<ClipItemViewModel>? ItemClicked;
-        public event EventHandler<(FrameworkElement Anchor, ClipItemViewModel Vm)>? ItemContextMenuRequested;
+        public event EventHandler<(FrameworkElement Target, ClipItemViewModel Item)>? ItemContextMenuRequested;
         public event EventHandler<ClipItemViewModel>? ItemFavoriteClicked;
         public event EventHandler<ClipItemViewModel>? ItemPinClicked;
         public event EventHandler<ClipItemViewModel>? ItemEditClicked;
@@ -59,7 +59,7 @@ namespace CynoTra.Views.Controls
         /// height changes. Dragging the top edge down 10 gives (0, 10, 0, -10): the top moves down
         /// 10 and the height shrinks 10, so the bottom edge stays put.
         /// </summary>
-        public event EventHandler<(double dLeft, double dTop, double dRight, double dBottom)>? ResizeDelta;
+        public event EventHandler<(double dx, double dy, double dw, double dh)>? ResizeDelta;
         public event EventHandler? ResizeCompleted;
 
         public bool IsMouseOverSearchBox => SearchTextBox.IsMouseOver;

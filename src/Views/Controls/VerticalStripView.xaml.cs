@@ -22,7 +22,7 @@ namespace CynoTra.Views.Controls
         public event EventHandler<WindowDisplayMode>? SwitchModeRequested;
         public event EventHandler? HideClicked;
         public event EventHandler<ClipItemViewModel>? ItemClicked;
-        public event EventHandler<(FrameworkElement Source, ClipItemViewModel Item)>? ItemContextMenuRequested;
+        public event EventHandler<(FrameworkElement Target, ClipItemViewModel Item)>? ItemContextMenuRequested;
         public event EventHandler<IReadOnlyList<long>>? ItemsReordered;
         public event EventHandler<double>? ResizeHeightDelta;
         public event EventHandler? ResizeCompleted;
@@ -34,7 +34,7 @@ namespace CynoTra.Views.Controls
             // itself.
             _reorderHelper = new ClipItemReorderHelper(
                 ClipItemsControl,
-                isVertical: false,
+                isHorizontal: false,
                 onReordered: ids => ItemsReordered?.Invoke(this, ids));
         }
 
