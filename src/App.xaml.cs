@@ -17,6 +17,8 @@ public partial class App : Application
 {
     private SingleInstanceGuard? _guard;
     private SqliteClipRepository? _repository;
+    private ForegroundTrackerService? _foregroundTracker;
+    private ClipboardCoordinatorService? _clipboardCoordinator;
 
     /// <summary>
     /// %LOCALAPPDATA%\CynoTra: the database, and the pets and screenshot cache folders beside it.
@@ -51,7 +53,11 @@ public partial class App : Application
         _repository.Initialize();
         var settingsStore = new AppSettingsStore(_repository);
         LocalizationBridge.Initialize(settingsStore.Current.Language);
+        ThemeBridge.Initialize(settingsStore.Current.Theme);
         var library = new ClipLibraryService(_repository, settingsStore);
+        // MainWindow starts both with its window handle; the start only creates them.
+        _foregroundTracker = new ForegroundTrackerService(library, settingsStore);
+        _clipboardCoordinator = new ClipboardCoordinatorService(library, _foregroundTracker, settingsStore);
     }
 
     /// <summary>
@@ -69,6 +75,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // Unhooks the WinEvent hook on this UI thread, which installed it.
+        _foregroundTracker?.Dispose();
         _repository?.Dispose();
         // The guard releases its mutex on the thread that acquired it: this UI thread.
         _guard?.Dispose();

@@ -44,14 +44,14 @@ namespace CynoTra.Services
             double currentTop,
             double stripThickness,
             bool collapsed,
-            double outerShadowMargin = 0.0){
+            double shadowMargin = 0.0){
             // Max keeps the range valid when the window is larger than the work area. The window
             // then pins to the top or left edge.
             var clampedTop  = Clamp(currentTop,  workArea.Top,  System.Math.Max(workArea.Top,  workArea.Bottom - windowSize.Height));
             var clampedLeft = Clamp(currentLeft, workArea.Left, System.Math.Max(workArea.Left, workArea.Right  - windowSize.Width));
             // The visible strip is stripThickness clamped to 8..28, plus the shadow margin.
             // Thickness 4 with a shadow of 10 gives 18.
-            var margin = Net48Compat.Clamp(stripThickness, 8.0, 28.0) + System.Math.Max(0.0, outerShadowMargin);
+            var margin = Net48Compat.Clamp(stripThickness, 8.0, 28.0) + System.Math.Max(0.0, shadowMargin);
 
             switch (edge){
                 case DockEdge.Left:

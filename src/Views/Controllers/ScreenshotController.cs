@@ -477,7 +477,7 @@ namespace CynoTra.Views.Controllers
             {
                 var resolved = Win32WindowHook.ResolveAppFromWindow(hwnd, Net48Compat.CurrentProcessId);
                 // This title is used only when the window resolves to an app.
-                var title = new Win32TopmostWindow().GetWindowTitle(hwnd);
+                var title = Win32TopmostWindow.GetWindowTitle(hwnd);
                 if (resolved is not null)
                 {
                     return new ScreenshotTargetInfo
