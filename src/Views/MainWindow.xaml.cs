@@ -71,6 +71,7 @@ namespace CynoTra.Views
 
             _viewModel = new MainViewModel(library, settingsStore, screenshotCache, gripPetCatalog, gripPetGrowth);
             DataContext = _viewModel;
+            ShowViewForMode();
             
             Opacity = 1.0;
 
@@ -407,6 +408,7 @@ namespace CynoTra.Views
             BeginAnimation(TopProperty, null);
 
             _viewModel.DisplayMode = newMode;
+            ShowViewForMode();
             // Screenshot history scope is only kept in Standard mode; switching to a strip layout
             // falls back to the current-app scope.
             if (newMode != WindowDisplayMode.Standard
@@ -421,6 +423,17 @@ namespace CynoTra.Views
 
             _edgeDock.SyncPolling();
             AnimateShellEntrance();
+        }
+
+        /// <summary>
+        /// The three views share one cell; only the view of the current display mode is shown.
+        /// </summary>
+        private void ShowViewForMode()
+        {
+            var mode = _viewModel.DisplayMode;
+            StandardView.Visibility = mode == WindowDisplayMode.Standard ? Visibility.Visible : Visibility.Collapsed;
+            HorizontalView.Visibility = mode == WindowDisplayMode.CompactHorizontal ? Visibility.Visible : Visibility.Collapsed;
+            VerticalView.Visibility = mode == WindowDisplayMode.CompactVertical ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public void ToggleShowOrExpand() => _edgeDock.ToggleVisibilityOrCollapse();
