@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -19,11 +20,12 @@ public static class Win32TopmostWindow
     }
 
     private static readonly IntPtr HWND_TOPMOST = new(-1);
+    private static readonly IntPtr HWND_NOTOPMOST = new(-2);
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsWindow(IntPtr hwnd);
+    public static extern bool IsWindow(IntPtr hwnd);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -42,6 +44,9 @@ public static class Win32TopmostWindow
 
     [DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int maxCount);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(IntPtr hwnd, int attribute, out RECT value, int size);
@@ -88,5 +93,31 @@ public static class Win32TopmostWindow
         if (length <= 0) return string.Empty;
         var sb = new StringBuilder(length + 1);
         return GetWindowText(hwnd, sb, sb.Capacity) > 0 ? sb.ToString() : string.Empty;
+    }
+
+    /// <summary>
+    /// Puts the window into (or out of) the topmost band without moving, sizing or activating it.
+    /// False when the system refuses, e.g. ERROR_ACCESS_DENIED for an elevated window while this
+    /// process is not elevated.
+    /// </summary>
+    public static bool SetTopmost(IntPtr hwnd, bool topmost) =>
+        Win32WindowStyles.SetWindowPos(hwnd, topmost ? HWND_TOPMOST : HWND_NOTOPMOST, 0, 0, 0, 0,
+            Win32WindowStyles.SWP_NOMOVE | Win32WindowStyles.SWP_NOSIZE | Win32WindowStyles.SWP_NOACTIVATE);
+
+    /// <summary>
+    /// The owning process's name without ".exe", or "" when the window or process is gone. The name
+    /// comes from the process list, so it is read for elevated processes too.
+    /// </summary>
+    public static string GetWindowProcessName(IntPtr hwnd)
+    {
+        GetWindowThreadProcessId(hwnd, out uint pid);
+        if (pid == 0) return string.Empty;
+        try
+        {
+            using var process = Process.GetProcessById((int)pid);
+            return process.ProcessName;
+        }
+        catch (ArgumentException) { return string.Empty; }
+        catch (InvalidOperationException) { return string.Empty; }
     }
 }
