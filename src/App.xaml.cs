@@ -17,6 +17,7 @@ public partial class App : Application
 {
     private SingleInstanceGuard? _guard;
     private SqliteClipRepository? _repository;
+    private ScreenshotCacheService? _screenshotCache;
 
     /// <summary>
     /// %LOCALAPPDATA%\CynoTra: the database, and the pets and screenshot cache folders beside it.
@@ -52,6 +53,7 @@ public partial class App : Application
         var settingsStore = new AppSettingsStore(_repository);
         LocalizationBridge.Initialize(settingsStore.Current.Language);
         var library = new ClipLibraryService(_repository, settingsStore);
+        _screenshotCache = new ScreenshotCacheService(Path.Combine(DataDirectory, "screenshots"));
     }
 
     /// <summary>

@@ -882,7 +882,7 @@ namespace CynoTra.Views
         {
             FrameToolBtn.IsChecked = enabled;
             _activeFrame = enabled
-                ? new ScreenshotFrameOptions(_preferredFrameStyle, _frameBorderArgb, FrameBorderWidth: 2)
+                ? new ScreenshotFrameOptions(_preferredFrameStyle, _frameBorderArgb, BorderThicknessPx: 2)
                 : ScreenshotFrameOptions.None;
 
             if (!enabled)

@@ -300,11 +300,11 @@ namespace CynoTra.Views.Controllers
             if (entry is null || pngBytes is null) return;
             var decoded = Win32ScreenCapture.DecodePngToBgra(pngBytes);
             var cropped = Win32ScreenCapture.CropToPngAndDib(
-                decoded.Bgra,
-                decoded.Width,
-                decoded.Height,
-                decoded.Stride,
-                new Rectangle(0, 0, decoded.Width, decoded.Height),
+                decoded.bgraBuffer,
+                decoded.pixelWidth,
+                decoded.pixelHeight,
+                decoded.stride,
+                new Rectangle(0, 0, decoded.pixelWidth, decoded.pixelHeight),
                 entry.Annotations,
                 entry.ScaleX,
                 entry.ScaleY,
@@ -425,7 +425,7 @@ namespace CynoTra.Views.Controllers
             var global = _viewModel.ScopeMode == ViewScopeMode.GlobalSnippets;
             var appKey = global ? "__global__" : _viewModel.ActiveAppKey;
             var profileKey = global ? "__global__" : _viewModel.ActiveProfileKey;
-            var scope = global ? PinScope.Global : PinScope.CurrentApp;
+            var scope = global ? PinScope.GlobalPinned : PinScope.AppPinned;
             var saved = _clipboardCoordinator.SaveScreenshotToLibraryAndClipboard(cropped.PngBytes, cropped.DibBytes, appKey, profileKey, scope);
 
             if (saved is not null)
@@ -454,7 +454,7 @@ namespace CynoTra.Views.Controllers
             var global = _viewModel.ScopeMode == ViewScopeMode.GlobalSnippets;
             var appKey = global ? "__global__" : _viewModel.ActiveAppKey;
             var profileKey = global ? "__global__" : _viewModel.ActiveProfileKey;
-            var scope = global ? PinScope.Global : PinScope.CurrentApp;
+            var scope = global ? PinScope.GlobalPinned : PinScope.AppPinned;
             _library.CreateManualSnippet(text, null, "OCR", appKey, profileKey, scope);
             _clipboardCoordinator.WritePlainTextToClipboard(text);
             _viewModel.RefreshApps();
