@@ -20,6 +20,7 @@ public partial class App : Application
     private GripPetGrowthService? _gripPetGrowth;
     private ForegroundTrackerService? _foregroundTracker;
     private ClipboardCoordinatorService? _clipboardCoordinator;
+    private ScreenshotCacheService? _screenshotCache;
 
     /// <summary>
     /// %LOCALAPPDATA%\CynoTra: the database, and the pets and screenshot cache folders beside it.
@@ -63,6 +64,7 @@ public partial class App : Application
         // MainWindow starts both with its window handle; the start only creates them.
         _foregroundTracker = new ForegroundTrackerService(library, settingsStore);
         _clipboardCoordinator = new ClipboardCoordinatorService(library, _foregroundTracker, settingsStore);
+        _screenshotCache = new ScreenshotCacheService(Path.Combine(DataDirectory, "screenshots"));
     }
 
     /// <summary>
