@@ -27,7 +27,7 @@ namespace CynoTra.Views.Controllers
         /// <summary>
         /// Fallback icon, used whenever no pet icon applies.
         /// </summary>
-        private const string DefaultIconPackUri = "pack://application:,,,/Resources/502Clip.ico";
+        internal const string DefaultIconPackUri = "pack://application:,,,/Resources/502Clip.ico";
         private readonly IGripPetCatalogService _catalog;
         private readonly IGripPetGrowthService _growth;
         private readonly IAppSettingsStore _settingsStore;
