@@ -6,12 +6,14 @@ using System.Windows.Threading;
 using CynoTra.Infrastructure;
 using CynoTra.Services;
 using CynoTra.Storage;
+using CynoTra.Views;
+using CynoTra.Views.Controllers;
 
 namespace CynoTra;
 
 /// <summary>
-/// The composition root: creates the services in the order their constructors need, and tears
-/// them down in reverse on exit.
+/// The composition root: creates the services in the order their constructors need, shows the
+/// panel, and tears everything down in reverse on quit.
 /// </summary>
 public partial class App : Application
 {
@@ -19,8 +21,9 @@ public partial class App : Application
     private SqliteClipRepository? _repository;
     private GripPetGrowthService? _gripPetGrowth;
     private ForegroundTrackerService? _foregroundTracker;
-    private ClipboardCoordinatorService? _clipboardCoordinator;
-    private ScreenshotCacheService? _screenshotCache;
+    private TrayIconController? _tray;
+    private MainWindow? _mainWindow;
+    private bool _hasQuit;
 
     /// <summary>
     /// %LOCALAPPDATA%\CynoTra: the database, and the pets and screenshot cache folders beside it.
@@ -54,24 +57,40 @@ public partial class App : Application
         _repository = new SqliteClipRepository(Path.Combine(DataDirectory, "CynoTra.db"));
         _repository.Initialize();
         var settingsStore = new AppSettingsStore(_repository);
+        // Both before any window: windows resolve texts and brushes as dynamic resources.
         LocalizationBridge.Initialize(settingsStore.Current.Language);
         ThemeBridge.Initialize(settingsStore.Current.Theme);
         var library = new ClipLibraryService(_repository, settingsStore);
+        var screenshotCache = new ScreenshotCacheService(Path.Combine(DataDirectory, "screenshots"));
         // The catalog and the growth profiles share one folder.
         var petsDirectory = Path.Combine(DataDirectory, "pets");
         var gripPetCatalog = new GripPetCatalogService(petsDirectory);
         _gripPetGrowth = new GripPetGrowthService(petsDirectory);
         // MainWindow starts both with its window handle; the start only creates them.
         _foregroundTracker = new ForegroundTrackerService(library, settingsStore);
-        _clipboardCoordinator = new ClipboardCoordinatorService(library, _foregroundTracker, settingsStore);
-        _screenshotCache = new ScreenshotCacheService(Path.Combine(DataDirectory, "screenshots"));
+        var clipboardCoordinator = new ClipboardCoordinatorService(library, _foregroundTracker, settingsStore);
+        var windowPinService = new WindowPinService(settingsStore);
+        var appIconCoordinator = new AppIconCoordinator(gripPetCatalog, _gripPetGrowth, settingsStore);
+
+        _mainWindow = new MainWindow(library, settingsStore, _foregroundTracker, clipboardCoordinator,
+            windowPinService, screenshotCache, gripPetCatalog, _gripPetGrowth, appIconCoordinator);
+        _tray = new TrayIconController(_mainWindow, clipboardCoordinator, settingsStore, library, Quit);
+        // Sets the saved icon on the tray and on every open window.
+        appIconCoordinator.AttachTrayController(_tray);
+        MainWindow = _mainWindow;
+        // SourceInitialized starts the clipboard listener, the foreground hook, the hotkey and
+        // window pinning.
+        _mainWindow.Show();
+        SessionEnding += (_, _) => Quit();
     }
 
     /// <summary>
-    /// Runs on the guard's listener thread, so UI work is marshalled to the dispatcher.
+    /// A second start's signal. It arrives on the guard's listener thread, so it is marshalled to
+    /// the dispatcher.
     /// </summary>
     private void OnWakeSignal()
     {
+        Dispatcher.BeginInvoke(() => _mainWindow?.ShowAndExpand());
     }
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -80,14 +99,22 @@ public partial class App : Application
         e.Handled = true;
     }
 
-    protected override void OnExit(ExitEventArgs e)
+    /// <summary>
+    /// The exit sequence (tray Quit, logoff, shutdown). The real close of the panel disposes its
+    /// controllers (window pins are dropped there when UnpinWindowsOnExit is on) and saves the
+    /// geometry, so the repository closes after it; the guard goes last, on this thread that took it.
+    /// </summary>
+    private void Quit()
     {
-        _gripPetGrowth?.Flush();
+        if (_hasQuit) return;
+        _hasQuit = true;
+        _mainWindow?.ForceClose();
         // Unhooks the WinEvent hook on this UI thread, which installed it.
         _foregroundTracker?.Dispose();
+        _tray?.Dispose();
+        _gripPetGrowth?.Flush();
         _repository?.Dispose();
-        // The guard releases its mutex on the thread that acquired it: this UI thread.
         _guard?.Dispose();
-        base.OnExit(e);
+        Shutdown();
     }
 }
