@@ -45,9 +45,6 @@ public static class Win32TopmostWindow
     [DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int maxCount);
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
-
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(IntPtr hwnd, int attribute, out RECT value, int size);
 
@@ -110,7 +107,7 @@ public static class Win32TopmostWindow
     /// </summary>
     public static string GetWindowProcessName(IntPtr hwnd)
     {
-        GetWindowThreadProcessId(hwnd, out uint pid);
+        uint pid = Win32WindowHook.GetWindowProcessId(hwnd);
         if (pid == 0) return string.Empty;
         try
         {

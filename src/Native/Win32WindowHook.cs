@@ -120,7 +120,7 @@ public static class Win32WindowHook
     }
 
     /// <summary>0 when the window is gone.</summary>
-    private static uint GetWindowProcessId(IntPtr hwnd)
+    internal static uint GetWindowProcessId(IntPtr hwnd)
     {
         GetWindowThreadProcessId(hwnd, out uint pid);
         return pid;
