@@ -20,7 +20,6 @@ namespace CynoTra.ViewModels
 
         /// <summary>Decoded thumbnail; null when the cache has no thumbnail bytes or they do not decode.</summary>
         public BitmapImage? Thumbnail { get; }
-        public bool HasThumbnail => Thumbnail != null;
 
         /// <summary>The captured app's name, or the desktop label when the capture had no target app.</summary>
         public string AppName { get; }
