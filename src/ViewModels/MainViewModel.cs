@@ -222,20 +222,8 @@ namespace CynoTra.ViewModels
         public GripPetGrowthSnapshot ActiveGripPetGrowth
         {
             get => _activeGripPetGrowth;
-            private set
-            {
-                if (SetProperty(ref _activeGripPetGrowth, value))
-                {
-                    OnPropertyChanged(nameof(ActiveGripPetLevel));
-                    OnPropertyChanged(nameof(ActiveGripPetName));
-                }
-            }
+            private set => SetProperty(ref _activeGripPetGrowth, value);
         }
-
-        public int ActiveGripPetLevel => _activeGripPetGrowth.Level;
-
-        /// <summary>Custom name of the active pet, else its localized default name.</summary>
-        public string ActiveGripPetName => _activeGripPetGrowth.DisplayName;
 
         /// <summary>Reloads the known apps and the app-name lookup used by the row badges.</summary>
         public void RefreshApps()
