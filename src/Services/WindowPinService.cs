@@ -67,11 +67,7 @@ public sealed class WindowPinService : IDisposable
     public int ForgetClosedWindows()
     {
         var closed = _pinned.Keys.Where(h => !Win32TopmostWindow.IsWindow(h)).ToList();
-        foreach (var hwnd in closed)
-        {
-            CloseOverlay(_pinned[hwnd].Overlay);
-            _pinned.Remove(hwnd);
-        }
+        foreach (var hwnd in closed) Unpin(hwnd);
         return closed.Count;
     }
 
