@@ -66,7 +66,7 @@ public sealed class GripPetTests : IDisposable
         var text = Path.Combine(_folder, "notes.txt");
         File.WriteAllText(text, "{}");
         Assert.Throws<InvalidDataException>(() => catalog.ImportFromFile(text));
-        Assert.Throws<FileNotFoundException>(() => catalog.ImportFromFile(Path.Combine(_folder, "gone.502pet")));
+        Assert.Throws<FileNotFoundException>(() => catalog.ImportFromFile(Path.Combine(_folder, "gone" + GripPetCatalogService.FileExtension)));
         // A malformed file dropped into the folder is skipped on reload.
         File.Copy(bad, Path.Combine(PetsDirectory, "bad" + GripPetCatalogService.FileExtension));
         catalog.ReloadCustomPets();
