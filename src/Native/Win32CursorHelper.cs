@@ -18,10 +18,8 @@ public static class Win32CursorHelper
     private const int CursorSize = 32;
     private const uint BI_BITFIELDS = 3;
 
-    private static System.Windows.Input.Cursor? _crosshairCursor;
-    private static bool _crosshairTried;
-    private static System.Windows.Input.Cursor? _dotCursor;
-    private static bool _dotTried;
+    private static readonly Lazy<System.Windows.Input.Cursor?> CrosshairCursor = new(() => CreateDrawnCursor(DrawColorfulCrosshair));
+    private static readonly Lazy<System.Windows.Input.Cursor?> DotCursor = new(() => CreateDrawnCursor(DrawTranslucentDot));
 
     /// <summary>Only the fields up to the alpha mask are set; the rest of the 124 bytes stay zero.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 124)]
@@ -110,26 +108,10 @@ public static class Win32CursorHelper
     }
 
     /// <summary>A crosshair with four coloured arms on a dark outline, hotspot at the centre. Created once.</summary>
-    public static System.Windows.Input.Cursor? GetSharedColorfulCrosshairCursor()
-    {
-        if (!_crosshairTried)
-        {
-            _crosshairTried = true;
-            _crosshairCursor = CreateDrawnCursor(DrawColorfulCrosshair);
-        }
-        return _crosshairCursor;
-    }
+    public static System.Windows.Input.Cursor? GetSharedColorfulCrosshairCursor() => CrosshairCursor.Value;
 
     /// <summary>A small half-transparent dot, hotspot at the centre. Created once.</summary>
-    public static System.Windows.Input.Cursor? GetSharedTranslucentDotCursor()
-    {
-        if (!_dotTried)
-        {
-            _dotTried = true;
-            _dotCursor = CreateDrawnCursor(DrawTranslucentDot);
-        }
-        return _dotCursor;
-    }
+    public static System.Windows.Input.Cursor? GetSharedTranslucentDotCursor() => DotCursor.Value;
 
     private static System.Windows.Input.Cursor? CreateDrawnCursor(Action<Graphics> draw)
     {
