@@ -66,10 +66,6 @@ public static class Win32CursorHelper
     [DllImport("gdi32.dll", SetLastError = true)]
     private static extern IntPtr CreateBitmap(int width, int height, uint planes, uint bitCount, byte[] bits);
 
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DeleteObject(IntPtr obj);
-
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr CreateIconIndirect(ref ICONINFO info);
 
@@ -215,8 +211,8 @@ public static class Win32CursorHelper
         }
         finally
         {
-            DeleteObject(hColor);
-            if (hMask != IntPtr.Zero) DeleteObject(hMask);
+            Win32ScreenCapture.DeleteObject(hColor);
+            if (hMask != IntPtr.Zero) Win32ScreenCapture.DeleteObject(hMask);
         }
     }
 }
