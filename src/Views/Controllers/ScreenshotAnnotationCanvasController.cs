@@ -729,7 +729,7 @@ namespace CynoTra.Views.Controllers
         }
 
         /// <summary>箭头实心闭合图形（设计 09 文档）：箭身 + 宽大三角箭头，与渲染器一致。</summary>
-        private static Geometry BuildArrowGeometry(double x1, double y1, double x2, double y2, double stroke)
+        internal static Geometry BuildArrowGeometry(double x1, double y1, double x2, double y2, double stroke)
         {
             double diffX = x2 - x1;
             double diffY = y2 - y1;
