@@ -769,7 +769,7 @@ namespace CynoTra.Views.Controllers
             return geo;
         }
 
-        private static SolidColorBrush CreateBrush(uint argb)
+        internal static SolidColorBrush CreateBrush(uint argb)
         {
             // The colour is packed as 0xAARRGGBB: alpha in the top byte, blue in the lowest.
             byte a = (byte)((argb >> 24) & 0xFF);

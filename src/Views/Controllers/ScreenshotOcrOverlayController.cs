@@ -17,12 +17,12 @@ namespace CynoTra.Views.Controllers
     /// </summary>
     public sealed class ScreenshotOcrOverlayController
     {
-        private static readonly Brush HostBackground = CreateBrush(0x66000000);
-        private static readonly Brush ChipFill = CreateBrush(0x26FFFFFF);
-        private static readonly Brush ChipBorder = CreateBrush(0xB3FFFFFF);
-        private static readonly Brush SelectedChipFill = CreateBrush(0x803B82F6);
-        private static readonly Brush SelectedChipBorder = CreateBrush(0xFF3B82F6);
-        private static readonly Brush StatusBackground = CreateBrush(0xCC1D1D1F);
+        private static readonly Brush HostBackground = ScreenshotAnnotationCanvasController.CreateBrush(0x66000000);
+        private static readonly Brush ChipFill = ScreenshotAnnotationCanvasController.CreateBrush(0x26FFFFFF);
+        private static readonly Brush ChipBorder = ScreenshotAnnotationCanvasController.CreateBrush(0xB3FFFFFF);
+        private static readonly Brush SelectedChipFill = ScreenshotAnnotationCanvasController.CreateBrush(0x803B82F6);
+        private static readonly Brush SelectedChipBorder = ScreenshotAnnotationCanvasController.CreateBrush(0xFF3B82F6);
+        private static readonly Brush StatusBackground = ScreenshotAnnotationCanvasController.CreateBrush(0xCC1D1D1F);
 
         private readonly Grid _host;
         private readonly Canvas _chipLayer = new Canvas();
@@ -266,13 +266,6 @@ namespace CynoTra.Views.Controllers
             if (chip.IsSelected == _dragSelects) return;
             SetSelected(chip, _dragSelects);
             SelectionChanged?.Invoke(this, EventArgs.Empty);
-        }
-
-        private static SolidColorBrush CreateBrush(uint argb)
-        {
-            var brush = new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
-            brush.Freeze();
-            return brush;
         }
 
         private sealed class Chip
