@@ -41,7 +41,7 @@ namespace CynoTra.Views.Controllers
         /// <summary>Character mode splits CJK words into single characters; otherwise smart phrases.</summary>
         public bool IsCharSplitMode { get; private set; }
 
-        public bool HasRecognizedText => _result != null && (_result.Lines.Count > 0 || _chips.Count > 0);
+        public bool HasRecognizedText => _result != null && _result.Lines.Count > 0;
 
         public int SelectedCount
         {
