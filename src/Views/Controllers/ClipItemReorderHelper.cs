@@ -18,7 +18,7 @@ public sealed class ClipItemReorderHelper
     /// <summary>
     /// Movement under this distance on both axes counts as a click, not a drag.
     /// </summary>
-    private const double DragStartThresholdDip = 6.0;
+    internal const double DragStartThresholdDip = 6.0;
     private const double AutoScrollEdgeMarginDip = 22.0;
     private const double AutoScrollStepDip = 10.0;
 

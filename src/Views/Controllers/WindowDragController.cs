@@ -13,12 +13,6 @@ namespace CynoTra.Views.Controllers;
 /// </summary>
 public sealed class WindowDragController
 {
-    /// <summary>
-    /// The same distance as ClipItemReorderHelper's: on a clip chip the reorder, which runs in the
-    /// preview phase and marks the move handled, starts first and the window stays put.
-    /// </summary>
-    private const double DragStartThresholdDip = 6.0;
-
     private readonly Window _window;
     private bool _isArmed;
     private bool _pressedOnPet;
@@ -112,8 +106,10 @@ public sealed class WindowDragController
         }
 
         var position = e.GetPosition(_window);
-        if (Math.Abs(position.X - _pressPoint.X) < DragStartThresholdDip
-            && Math.Abs(position.Y - _pressPoint.Y) < DragStartThresholdDip)
+        // ClipItemReorderHelper's distance: on a clip chip the reorder, which runs in the preview
+        // phase and marks the move handled, starts first and the window stays put.
+        if (Math.Abs(position.X - _pressPoint.X) < ClipItemReorderHelper.DragStartThresholdDip
+            && Math.Abs(position.Y - _pressPoint.Y) < ClipItemReorderHelper.DragStartThresholdDip)
         {
             return;
         }
