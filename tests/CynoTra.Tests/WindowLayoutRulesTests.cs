@@ -45,21 +45,9 @@ public class WindowLayoutRulesTests
         Assert.Equal(WindowLayoutRules.MinCompactVerticalHeight, WindowLayoutRules.SizeForMode(WindowDisplayMode.CompactVertical, settings).Height);
     }
 
-    [Theory]
-    [InlineData(100, 100, 100, 100)]      // inside: unchanged
-    [InlineData(1800, 900, 1576, 450)]    // past the right and bottom edges: pulled in
-    [InlineData(-5000, -40, 0, 0)]        // past the left and top edges
-    [InlineData(-100, 100, -344, 100, -1920)] // straddling into a screen left of the primary one
-    public void A_window_is_kept_on_the_work_area(double left, double top, double expectedLeft, double expectedTop, double areaLeft = 0)
-    {
-        Assert.Equal((expectedLeft, expectedTop), WindowLayoutRules.ClampIntoArea(left, top, 344, 590, areaLeft, 0, 1920, 1040));
-    }
-
     [Fact]
-    public void A_window_larger_than_the_work_area_pins_to_its_left_and_top()
+    public void The_default_placement_sits_at_the_right_side_vertically_centred()
     {
-        Assert.Equal((10d, 20d), WindowLayoutRules.ClampIntoArea(300, 300, 2000, 1200, 10, 20, 1280, 700));
-        // The default placement sits at the right side, vertically centred, inside the area.
         Assert.Equal((1920 - 344 - WindowLayoutRules.DefaultEdgeGap, 225d), WindowLayoutRules.DefaultPosition(344, 590, 0, 0, 1920, 1040));
     }
 

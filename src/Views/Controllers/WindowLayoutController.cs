@@ -52,8 +52,9 @@ public sealed class WindowLayoutController
         Rect area;
         if (savedLeft is double sl && savedTop is double st)
         {
+            left = sl;
+            top = st;
             area = WorkAreaAt(sl + width / 2, st + height / 2);
-            (left, top) = WindowLayoutRules.ClampIntoArea(sl, st, width, height, area.Left, area.Top, area.Width, area.Height);
         }
         else
         {
@@ -62,15 +63,10 @@ public sealed class WindowLayoutController
             (left, top) = WindowLayoutRules.DefaultPosition(width, height, area.Left, area.Top, area.Width, area.Height);
         }
 
-        if (mode == WindowDisplayMode.Standard && edge != DockEdge.None)
-        {
-            Point flush = FlushToEdge(edge, area, width, height, left, top);
-            left = flush.X;
-            top = flush.Y;
-        }
-
-        _window.Left = left;
-        _window.Top = top;
+        // Kept inside the area, and flush against the edge when Standard is docked.
+        Point position = FlushToEdge(mode == WindowDisplayMode.Standard ? edge : DockEdge.None, area, width, height, left, top);
+        _window.Left = position.X;
+        _window.Top = position.Y;
     }
 
     /// <summary>
@@ -127,17 +123,13 @@ public sealed class WindowLayoutController
         SaveGeometry(mode, isCollapsed);
     }
 
+    /// <summary>
+    /// EdgeDockController's expanded target: the window kept inside the area, and flush against
+    /// the edge unless it is None. The strip thickness only matters for collapsed targets.
+    /// </summary>
     private Point FlushToEdge(DockEdge edge, Rect area, double width, double height, double left, double top)
     {
-        // The same strip thickness EdgeDockBehavior passes; it only matters for collapsed targets.
-        return EdgeDockController.ComputeTargetPosition(
-            edge,
-            area,
-            new Size(width, height),
-            left,
-            top,
-            Math.Max(14, _settingsStore.Current.EdgeStripThickness),
-            false);
+        return EdgeDockController.ComputeTargetPosition(edge, area, new Size(width, height), left, top, 0, false);
     }
 
     private Rect WorkAreaAt(double dipX, double dipY)

@@ -74,25 +74,14 @@ public static class WindowLayoutRules
     }
 
     /// <summary>
-    /// Moves a window of the given size inside the area. A window larger than the area pins to the
-    /// area's left or top, as EdgeDockController does.
+    /// Right side of the area, vertically centred; EdgeDockController then keeps it inside the
+    /// area.
     /// </summary>
-    public static (double Left, double Top) ClampIntoArea(
-        double left, double top, double width, double height,
-        double areaLeft, double areaTop, double areaWidth, double areaHeight)
-    {
-        return (ClampAxis(left, width, areaLeft, areaWidth), ClampAxis(top, height, areaTop, areaHeight));
-    }
-
-    /// <summary>Right side of the area, vertically centred, kept inside it.</summary>
     public static (double Left, double Top) DefaultPosition(
         double width, double height,
         double areaLeft, double areaTop, double areaWidth, double areaHeight)
     {
-        return ClampIntoArea(
-            areaLeft + areaWidth - width - DefaultEdgeGap,
-            areaTop + (areaHeight - height) / 2,
-            width, height, areaLeft, areaTop, areaWidth, areaHeight);
+        return (areaLeft + areaWidth - width - DefaultEdgeGap, areaTop + (areaHeight - height) / 2);
     }
 
     /// <summary>
@@ -105,10 +94,5 @@ public static class WindowLayoutRules
         double newLength = Math.Max(minLength, length + dLength);
         double newStart = dStart == 0 ? start : start + length - newLength;
         return (newStart, newLength);
-    }
-
-    private static double ClampAxis(double position, double size, double areaStart, double areaLength)
-    {
-        return Math.Max(areaStart, Math.Min(position, areaStart + areaLength - size));
     }
 }
