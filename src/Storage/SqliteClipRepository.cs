@@ -581,7 +581,8 @@ var legacyIds = new List<long>();
         using var command = conn.CreateCommand();
         command.Transaction = tx;
         command.CommandText = "SELECT COALESCE(MAX(sort_order), 0) FROM clip_items;";
-        return command.ExecuteScalar() is long v ? v : 0L;
+        // Never below 0, so MAX + 1000 is never 0, which Initialize reads as "not yet placed".
+        return command.ExecuteScalar() is long v ? Math.Max(v, 0L) : 0L;
     }
 
     private static long GetMinSortOrder(SqliteConnection conn, SqliteTransaction tx)
@@ -589,7 +590,8 @@ var legacyIds = new List<long>();
         using var command = conn.CreateCommand();
         command.Transaction = tx;
         command.CommandText = "SELECT COALESCE(MIN(sort_order), 0) FROM clip_items;";
-        return command.ExecuteScalar() is long v ? v : 0L;
+        // Never above 0, so MIN - 1000 is never 0, which Initialize reads as "not yet placed".
+        return command.ExecuteScalar() is long v ? Math.Min(v, 0L) : 0L;
     }
 
     /// <summary>
@@ -1112,11 +1114,6 @@ var legacyIds = new List<long>();
             }
 
             var newSortOrder = GetMinSortOrder(conn, tx) - 1000;
-            // Initialize reads 0 as "not yet placed" and would move the item to the bottom.
-            if (newSortOrder == 0)
-            {
-                newSortOrder = -1000;
-            }
             using (var update = conn.CreateCommand())
             {
                 update.Transaction = tx;

@@ -75,6 +75,18 @@ public class LibraryTests
     }
 
     [Fact]
+    public void ClipsCapturedWhenEveryClipWasMovedToTheTopKeepTheirOrderAfterReopening()
+    {
+        using var app = new CoreServices();
+        app.Library.MoveItemToTop(app.Capture("a", "x.exe"));
+        app.Capture("b", "x.exe");
+        app.Capture("c", "x.exe");
+        var before = Texts(app.Library.QueryItems(ViewScopeMode.CurrentApp, "x.exe"));
+        app.Reopen();
+        Assert.Equal(before, Texts(app.Library.QueryItems(ViewScopeMode.CurrentApp, "x.exe")));
+    }
+
+    [Fact]
     public void ManualSnippetIsCreatedEditedAndDeleted()
     {
         using var app = new CoreServices();
