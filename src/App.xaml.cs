@@ -19,7 +19,6 @@ public partial class App : Application
 {
     private SingleInstanceGuard? _guard;
     private SqliteClipRepository? _repository;
-    private GripPetGrowthService? _gripPetGrowth;
     private ForegroundTrackerService? _foregroundTracker;
     private TrayIconController? _tray;
     private MainWindow? _mainWindow;
@@ -65,15 +64,15 @@ public partial class App : Application
         // The catalog and the growth profiles share one folder.
         var petsDirectory = Path.Combine(DataDirectory, "pets");
         var gripPetCatalog = new GripPetCatalogService(petsDirectory);
-        _gripPetGrowth = new GripPetGrowthService(petsDirectory);
+        var gripPetGrowth = new GripPetGrowthService(petsDirectory);
         // MainWindow starts both with its window handle; the start only creates them.
         _foregroundTracker = new ForegroundTrackerService(library, settingsStore);
         var clipboardCoordinator = new ClipboardCoordinatorService(library, _foregroundTracker, settingsStore);
         var windowPinService = new WindowPinService(settingsStore);
-        var appIconCoordinator = new AppIconCoordinator(gripPetCatalog, _gripPetGrowth, settingsStore);
+        var appIconCoordinator = new AppIconCoordinator(gripPetCatalog, gripPetGrowth, settingsStore);
 
         _mainWindow = new MainWindow(library, settingsStore, _foregroundTracker, clipboardCoordinator,
-            windowPinService, screenshotCache, gripPetCatalog, _gripPetGrowth, appIconCoordinator);
+            windowPinService, screenshotCache, gripPetCatalog, gripPetGrowth, appIconCoordinator);
         _tray = new TrayIconController(_mainWindow, clipboardCoordinator, settingsStore, library, Quit);
         // Sets the saved icon on the tray and on every open window.
         appIconCoordinator.AttachTrayController(_tray);
@@ -101,8 +100,9 @@ public partial class App : Application
 
     /// <summary>
     /// The exit sequence (tray Quit, logoff, shutdown). The real close of the panel disposes its
-    /// controllers (window pins are dropped there when UnpinWindowsOnExit is on) and saves the
-    /// geometry, so the repository closes after it; the guard goes last, on this thread that took it.
+    /// controllers (window pins are dropped there when UnpinWindowsOnExit is on, and pet growth is
+    /// flushed) and saves the geometry, so the repository closes after it; the guard goes last, on
+    /// this thread that took it.
     /// </summary>
     private void Quit()
     {
@@ -112,7 +112,6 @@ public partial class App : Application
         // Unhooks the WinEvent hook on this UI thread, which installed it.
         _foregroundTracker?.Dispose();
         _tray?.Dispose();
-        _gripPetGrowth?.Flush();
         _repository?.Dispose();
         _guard?.Dispose();
         Shutdown();
