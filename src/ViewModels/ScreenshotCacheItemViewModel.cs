@@ -21,13 +21,12 @@ namespace CynoTra.ViewModels
         /// <summary>Decoded thumbnail; null when the cache has no thumbnail bytes or they do not decode.</summary>
         public BitmapImage? Thumbnail { get; }
 
-        /// <summary>The captured app's name, or the desktop label when the capture had no target app.</summary>
-        public string AppName { get; }
         /// <summary>Pixel size and file size, for example "1920 × 1080 px · 1.2 MB".</summary>
         public string SizeText { get; }
-        /// <summary>Capture time in local time.</summary>
-        public string CapturedAtText { get; }
-        /// <summary>"App · time", the same header line the screenshot editor shows.</summary>
+        /// <summary>
+        /// "App · local capture time", the same header line the screenshot editor shows; the
+        /// desktop label stands for the app when the capture had no target app.
+        /// </summary>
         public string RowText { get; }
 
         public ScreenshotCacheItemViewModel(ScreenshotCacheEntry entry, byte[]? thumbnailPngBytes)
@@ -35,11 +34,11 @@ namespace CynoTra.ViewModels
             Id = entry.Id;
             IsFavorite = entry.IsFavorite;
             Thumbnail = ImageHelper.FromPngBytes(thumbnailPngBytes);
-            AppName = string.IsNullOrWhiteSpace(entry.TargetAppName) ? AppLocalization.T("Str_ShotCacheDesktopTarget") : entry.TargetAppName;
+            var appName = string.IsNullOrWhiteSpace(entry.TargetAppName) ? AppLocalization.T("Str_ShotCacheDesktopTarget") : entry.TargetAppName;
             SizeText = $"{entry.PixelWidth} × {entry.PixelHeight} px · {ClipContentHelper.FormatBytes(entry.TotalBytes)}";
-            CapturedAtText = DateTimeOffset.FromUnixTimeMilliseconds(entry.CapturedAtUtc).ToLocalTime()
+            var capturedAt = DateTimeOffset.FromUnixTimeMilliseconds(entry.CapturedAtUtc).ToLocalTime()
                 .ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            RowText = $"{AppName} · {CapturedAtText}";
+            RowText = $"{appName} · {capturedAt}";
         }
     }
 }
