@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CynoTra.Infrastructure;
 using CynoTra.Models;
+using CynoTra.Native;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 
@@ -89,19 +90,11 @@ public static class WindowsOcrService
     {
         fitWidth = width;
         fitHeight = height;
-        int rowBytes = width * 4;
         if (maxDimension <= 0 || Math.Max(width, height) <= maxDimension)
         {
-            if (stride == rowBytes)
-            {
-                return bgra;
-            }
-            var rows = new byte[rowBytes * height];
-            for (int row = 0; row < height; row++)
-            {
-                Buffer.BlockCopy(bgra, row * stride, rows, row * rowBytes, rowBytes);
-            }
-            return rows;
+            return stride == width * 4
+                ? bgra
+                : Win32ScreenCapture.SliceRegionBgra(bgra, width, height, stride, new System.Drawing.Rectangle(0, 0, width, height), out _, out _, out _);
         }
 
         double factor = (double)maxDimension / Math.Max(width, height);
