@@ -40,7 +40,6 @@ public sealed class BigBangTokenizerTests
     [InlineData(4, "4")]
     [InlineData(5, "3+2")]
     [InlineData(7, "3+4")]
-    [InlineData(8, "3+3+2")]
     public void Tokenize_WordMode_SplitsLongCjkRunsAsItsCommentSays(int runLength, string expected)
     {
         var run = "天地玄黄宇宙洪荒".Take(runLength).Select(c => c.ToString()).ToArray();

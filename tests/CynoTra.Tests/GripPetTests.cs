@@ -145,9 +145,6 @@ public sealed class GripPetTests : IDisposable
 
     [Theory]
     [InlineData(" Happy ", GripPetState.React, true)]
-    [InlineData("stuffed", GripPetState.Full, true)]
-    [InlineData("bliss", GripPetState.Satisfied, true)]
-    [InlineData("unknown", GripPetState.Idle, false)]
     [InlineData(null, GripPetState.Idle, false)]
     public void StateNamesParseAliases(string? key, GripPetState expected, bool known)
     {

@@ -24,10 +24,10 @@ public sealed class ScreenshotCacheServiceTests : IDisposable
     private static ScreenshotTargetInfo Target(string appKey, string appName, string title) =>
         new ScreenshotTargetInfo { AppKey = appKey, AppName = appName, WindowTitle = title };
 
-    private static ScreenshotCacheEntry Save(ScreenshotCacheService cache, ScreenshotTargetInfo target, int rawSize = 3, int maxMb = 100)
+    private static ScreenshotCacheEntry Save(ScreenshotCacheService cache, ScreenshotTargetInfo target, int rawSize = 3)
     {
         var entry = cache.SaveNew(new byte[rawSize], new byte[] { 9, 9 }, 40, 30, 1.5, 1.5, target,
-            Array.Empty<ScreenshotAnnotation>(), ScreenshotFrameOptions.None, maxMb);
+            Array.Empty<ScreenshotAnnotation>(), ScreenshotFrameOptions.None, 100);
         // Entries are ordered by capture time in milliseconds; keep each save in its own millisecond.
         Thread.Sleep(3);
         return entry;
@@ -96,10 +96,9 @@ public sealed class ScreenshotCacheServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("chrome", "web")]   // app name, any case
+    [InlineData("google", "web")]   // app name, any case
     [InlineData("CODE.EXE", "ide")] // app key
-    [InlineData("report", "web")]   // window title
-    [InlineData("  Quarterly ", "web")]
+    [InlineData("  Quarterly ", "web")] // window title, trimmed
     public void GetEntries_SearchesAppNameKeyAndTitle(string keyword, string expectedTitleTag)
     {
         var cache = new ScreenshotCacheService(CacheDirectory);

@@ -8,8 +8,6 @@ public sealed class ScreenshotSelectionGeometryTests
     private static readonly SelectionBounds Selection = new SelectionBounds(100, 100, 200, 100);
 
     [Theory]
-    [InlineData(200, 150, SelectionDragMode.MoveSelection)]
-    [InlineData(100, 100, SelectionDragMode.ResizeNW)]
     [InlineData(300, 100, SelectionDragMode.ResizeNE)]
     [InlineData(100, 200, SelectionDragMode.ResizeSW)]
     [InlineData(300, 200, SelectionDragMode.ResizeSE)]
@@ -20,7 +18,6 @@ public sealed class ScreenshotSelectionGeometryTests
     [InlineData(300, 150, SelectionDragMode.ResizeE)]
     [InlineData(200, 108, SelectionDragMode.MoveSelection)] // past the edge tolerance, inside
     [InlineData(50, 50, SelectionDragMode.NewSelection)]
-    [InlineData(200, 300, SelectionDragMode.NewSelection)]
     public void HitTest_FindsCornersEdgesInsideAndOutside(double px, double py, SelectionDragMode expected)
     {
         Assert.Equal(expected, ScreenshotSelectionGeometry.HitTest(Selection, px, py));

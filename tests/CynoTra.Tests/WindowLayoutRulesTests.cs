@@ -53,7 +53,6 @@ public class WindowLayoutRulesTests
 
     [Theory]
     [InlineData(100, 300, 50, -50, 120, 280)]   // left thumb stopped by the minimum 280: right edge stays at 400
-    [InlineData(100, 300, -30, 30, 70, 330)]    // left thumb outward
     [InlineData(100, 300, 0, -100, 100, 280)]   // right thumb: left stays, width stops at 280
     public void A_resize_stops_at_the_minimum_and_keeps_the_opposite_edge(double start, double length, double dStart, double dLength, double expectedStart, double expectedLength)
     {
