@@ -108,7 +108,13 @@ public sealed class EdgeDockBehavior : IDisposable
         else
         {
             _hoverPollTimer.Stop();
-            // Stopping polling reports the window as expanded but does not move it.
+            // A window still in the strip slides back out, so the expanded state matches its
+            // place; otherwise stopping polling only reports the window as expanded.
+            if (IsCollapsed && IsActiveDocking)
+            {
+                Expand(animate: true);
+                return;
+            }
             IsCollapsed = false;
             NotifyStateChanged();
         }
