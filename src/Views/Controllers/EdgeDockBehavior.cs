@@ -346,9 +346,15 @@ public sealed class EdgeDockBehavior : IDisposable
 
     private void AnimatePosition(Point target, bool animate)
     {
-        // Removes any running slide so two animations never drive Left or Top at once.
+        // Removes any running slide so two animations never drive Left or Top at once. Removing
+        // it drops Left and Top back to their base values, so the place the slide had reached is
+        // written back and the next slide starts from there.
+        double currentLeft = _window.Left;
+        double currentTop = _window.Top;
         _window.BeginAnimation(Window.LeftProperty, null);
         _window.BeginAnimation(Window.TopProperty, null);
+        _window.Left = currentLeft;
+        _window.Top = currentTop;
 
         if (!animate)
         {
