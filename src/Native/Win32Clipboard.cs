@@ -227,7 +227,7 @@ public static class Win32Clipboard
             if (end == pos) return files;
             files.Add(wide
                 ? Encoding.Unicode.GetString(raw, pos, end - pos)
-                : Encoding.Default.GetString(raw, pos, end - pos));
+                : (CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default).GetString(raw, pos, end - pos));
             pos = end + charSize;
         }
         return new List<string>();
