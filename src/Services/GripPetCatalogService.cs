@@ -982,9 +982,10 @@ namespace CynoTra.Services
 
             var candidate = baseId;
             int n = 2;
-            // Uniqueness is checked against files on disk: with "cat" taken, the result is
-            // "cat-2", then "cat-3".
-            while (File.Exists(Path.Combine(PetsDirectory, candidate + FileExtension)))
+            // Uniqueness is checked against files on disk and the ids of loaded custom pets, which
+            // may sit under another file name: with "cat" taken, the result is "cat-2", then "cat-3".
+            while (File.Exists(Path.Combine(PetsDirectory, candidate + FileExtension))
+                   || _customPets.Any(p => string.Equals(p.Id, candidate, StringComparison.OrdinalIgnoreCase)))
                 candidate = baseId + "-" + n++;
             return candidate;
         }
@@ -1003,8 +1004,11 @@ namespace CynoTra.Services
             }
             var result = sb.ToString().Trim('-', '_');
             // If nothing survives, for example a name with no ASCII letters or digits, the id is
-            // "pet-" followed by the current Unix seconds.
-            return string.IsNullOrEmpty(result) ? "pet-" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() : result;
+            // "pet-" followed by the first 4 bytes of the name's SHA-256 in hex, so the same file
+            // gets the same id on every reload and different names get different ids.
+            return string.IsNullOrEmpty(result)
+                ? "pet-" + Net48Compat.ToHexString(Net48Compat.Sha256Hash(Encoding.UTF8.GetBytes(raw.Trim()))).Substring(0, 8).ToLowerInvariant()
+                : result;
         }
     }
 }
