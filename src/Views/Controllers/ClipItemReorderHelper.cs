@@ -191,6 +191,9 @@ public sealed class ClipItemReorderHelper
     {
         ClearDragVisual();
         _itemsControl.Cursor = null;
+        // Cleared before the release: releasing capture raises LostMouseCapture at once, which
+        // would otherwise finish this drag a second time as a commit.
+        _isDragging = false;
         if (_itemsControl.IsMouseCaptured)
         {
             _itemsControl.ReleaseMouseCapture();
