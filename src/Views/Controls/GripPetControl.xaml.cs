@@ -376,8 +376,9 @@ namespace CynoTra.Views.Controls {
             if ((_currentState == GripPetState.Sleep || _currentState == GripPetState.Hungry) && _activeFrames.Count <= 1) { _timer.Stop(); ResetTransforms(); HideMoodCrossfadeUnderlay(); ScheduleNextRestTransition(now, _currentState); return; }
             _restTimer.Stop();
             // With AlwaysAnimate, a single frame with no bounce outside drag has nothing to move,
-            // so the timer is stopped.
-            if (_activeFrames.Count <= 1 && _bounceAmp <= 0.01 && _currentState != GripPetState.Drag && AlwaysAnimate) { _timer.Stop(); ResetTransforms(); return; }
+            // so the timer is stopped. Timed states outside a preview keep it, since its tick is
+            // what ends them.
+            if (_activeFrames.Count <= 1 && _bounceAmp <= 0.01 && _currentState != GripPetState.Drag && (PreviewState != null || _currentState == GripPetState.Idle) && AlwaysAnimate) { _timer.Stop(); ResetTransforms(); return; }
             // A single frame still ticks every 110 ms. Every interval has a floor of 35 ms.
             var frameMs = _activeFrames.Count <= 1 ? 110 : _activeFrames[_frameIndex].DelayMs;
             _timer.Interval = TimeSpan.FromMilliseconds(Math.Max(35, frameMs));
