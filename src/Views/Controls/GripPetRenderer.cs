@@ -493,10 +493,10 @@ namespace CynoTra.Views.Controls
                         rtb.Freeze();
                         result.Add(new GripPetRenderedFrame(rtb, delay));
 
-                        // Disposal 2 means the next frame starts from an empty canvas. Every other
-                        // disposal value, including 3, keeps this composited frame as the base for
-                        // the next one.
-                        accumulated = disposal == 2 ? null : rtb;
+                        // Disposal 2 means the next frame starts from an empty canvas, and 3
+                        // (restore to previous) from the canvas as it was before this frame. Every
+                        // other disposal value keeps this composited frame as the base for the next.
+                        accumulated = disposal == 2 ? null : disposal == 3 ? accumulated : rtb;
                     }
                 }
             }
