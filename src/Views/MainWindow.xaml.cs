@@ -711,11 +711,12 @@ namespace CynoTra.Views
 
         private void ToggleAutoFollow()
         {
-            // The enabled toast and refresh happen only when auto-follow turned on and a
+            // Turning auto-follow on shows the enabled toast; the refresh happens only when a
             // foreground app is known.
-            if (_viewModel.ToggleAutoFollow() && _foregroundTracker.CurrentApp != null)
+            if (_viewModel.ToggleAutoFollow())
             {
-                _viewModel.SetActiveApp(_foregroundTracker.CurrentApp, refresh: true);
+                if (_foregroundTracker.CurrentApp != null)
+                    _viewModel.SetActiveApp(_foregroundTracker.CurrentApp, refresh: true);
                 ShowToast(AppLocalization.T("Str_ToastAutoFollowEnabled"));
             }
             else
