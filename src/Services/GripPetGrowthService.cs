@@ -47,6 +47,8 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
     private readonly Dictionary<string, long> _lastFeatureXpByPet = new(StringComparer.OrdinalIgnoreCase);
     private bool _dirty;
     private long _lastSaveUtcMs;
+    /// <summary>Set when the profiles file could not be read, so the first save keeps it as .bak.</summary>
+    private bool _keepUnreadFile;
 
     public event EventHandler<GripPetLevelUpEventArgs>? PetLevelUp;
     public event EventHandler? ProfileChanged;
@@ -475,7 +477,9 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
             }
             catch
             {
-                // Ignore malformed profiles; fresh state.
+                // Malformed or unreadable profiles start fresh; the file is kept aside on the
+                // first save rather than overwritten.
+                _keepUnreadFile = true;
             }
         }
     }
@@ -508,11 +512,12 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
             var tmp = _profilesPath + ".tmp";
             File.WriteAllText(tmp, json, Encoding.UTF8);
             if (File.Exists(_profilesPath))
-                File.Replace(tmp, _profilesPath, destinationBackupFileName: null);
+                File.Replace(tmp, _profilesPath, destinationBackupFileName: _keepUnreadFile ? _profilesPath + ".bak" : null);
             else
                 File.Move(tmp, _profilesPath);
 
             _dirty = false;
+            _keepUnreadFile = false;
             _lastSaveUtcMs = now;
         }
         catch
