@@ -203,6 +203,12 @@ public static class Win32Clipboard
     }
 
     /// <summary>
+    /// The system code page that ANSI clipboard data (CF_TEXT, non-wide CF_HDROP) is written in.
+    /// Encoding.Default is UTF-8 on .NET, so it is only the fallback where no code page is known.
+    /// </summary>
+    internal static readonly Encoding AnsiEncoding = CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default;
+
+    /// <summary>
     /// Reads the path list of a CF_HDROP block: a DROPFILES header (pFiles offset at 0, fWide at
     /// 16) followed by NUL-separated paths ending in an empty one, UTF-16 when fWide, else the
     /// system code page as CF_TEXT is read. An empty list when the block is malformed.
@@ -227,7 +233,7 @@ public static class Win32Clipboard
             if (end == pos) return files;
             files.Add(wide
                 ? Encoding.Unicode.GetString(raw, pos, end - pos)
-                : (CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default).GetString(raw, pos, end - pos));
+                : AnsiEncoding.GetString(raw, pos, end - pos));
             pos = end + charSize;
         }
         return new List<string>();

@@ -64,10 +64,9 @@ namespace CynoTra.Services
                 plainText = ClipContentHelper.DecodeUnicodeClipboardBytes(unicodeFmt.RawData);
             else if (textFmt != null)
             {
-                // CF_TEXT holds ANSI text, decoded with the system code page (Encoding.Default is
-                // UTF-8 on .NET). Everything from the first NUL onwards is padding and is dropped.
-                var ansi = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(0) ?? System.Text.Encoding.Default;
-                string raw = ansi.GetString(textFmt.RawData);
+                // CF_TEXT holds ANSI text, decoded with the system code page. Everything from the
+                // first NUL onwards is padding and is dropped.
+                string raw = Win32Clipboard.AnsiEncoding.GetString(textFmt.RawData);
                 int idx = raw.IndexOf('\0');
                 plainText = idx >= 0 ? raw.Substring(0, idx) : raw;
             }
