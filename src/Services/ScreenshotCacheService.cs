@@ -423,6 +423,10 @@ public sealed class ScreenshotCacheService : IScreenshotCacheService
                     // read them without null checks.
                     entry.Annotations ??= new List<ScreenshotAnnotation>();
                     entry.Frame ??= ScreenshotFrameOptions.None;
+                    // A stored border colour of 0 counts as unset, so every reader (editor, copy)
+                    // gets the default silver instead of an invisible border.
+                    if (entry.Frame.BorderArgb == 0)
+                        entry.Frame = entry.Frame with { BorderArgb = ScreenshotFrameOptions.None.BorderArgb };
                     _entries.Add(entry);
                 }
                 _entries = _entries.OrderByDescending(e => e.CapturedAtUtc).ToList();

@@ -118,7 +118,7 @@ namespace CynoTra.Views
             if (frame.Style != ScreenshotFrameStyle.None)
             {
                 _preferredFrameStyle = frame.Style;
-                _activeFrame = frame with { BorderArgb = _frameBorderArgb };
+                _activeFrame = frame;
                 FrameToolBtn.IsChecked = true;
             }
             SyncFrameControls();

@@ -308,8 +308,7 @@ namespace CynoTra.Views.Controllers
                 entry.Annotations,
                 entry.ScaleX,
                 entry.ScaleY,
-                // A stored border colour of 0 counts as unset, as in the editor.
-                entry.Frame.BorderArgb != 0 ? entry.Frame : entry.Frame with { BorderArgb = ScreenshotFrameOptions.None.BorderArgb });
+                entry.Frame);
             var ok = _clipboardCoordinator.WriteImageToClipboard(cropped.PngBytes, cropped.DibBytes);
             _showToast(ok ? AppLocalization.F("Str_ToastShotCopied", cropped.Width, cropped.Height) : AppLocalization.T("Str_ToastShotCopyFailed"));
         }
