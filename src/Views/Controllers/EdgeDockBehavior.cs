@@ -77,6 +77,10 @@ public sealed class EdgeDockBehavior : IDisposable
 
     public void SetEdge(DockEdge edge)
     {
+        // A window still in the strip slides out against its old edge first: with no edge,
+        // Expand would only report it as expanded and leave it in the strip.
+        if (edge == DockEdge.None && IsCollapsed && IsActiveDocking)
+            Expand(animate: true);
         CurrentEdge = edge;
         NotifyStateChanged();
     }
