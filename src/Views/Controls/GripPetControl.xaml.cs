@@ -292,6 +292,9 @@ namespace CynoTra.Views.Controls {
             var pet = Pet;
             _bounceAmp = pet?.BouncePx ?? 0;
             _stateSet = GripPetRenderer.RenderStateSet(pet);
+            // The old pet's frames are dropped, so a control hidden now starts the new pet's
+            // frames when it shows again instead of playing on the old ones.
+            _activeFrames = Array.Empty<GripPetRenderedFrame>();
             if (!_stateSet.HasAnyFrames) {
                 _activeFrames = Array.Empty<GripPetRenderedFrame>();
                 PetImage.Source = null;
