@@ -296,7 +296,6 @@ namespace CynoTra.Views.Controls {
             // frames when it shows again instead of playing on the old ones.
             _activeFrames = Array.Empty<GripPetRenderedFrame>();
             if (!_stateSet.HasAnyFrames) {
-                _activeFrames = Array.Empty<GripPetRenderedFrame>();
                 PetImage.Source = null;
                 StaticAwakeImage.Source = null;
                 PetImage.Visibility = Visibility.Collapsed;
