@@ -90,15 +90,15 @@ namespace CynoTra.Services
             settings.Language = AppLocalization.NormalizeLanguage(settings.Language);
             // A NaN opacity falls back to 0.8 before clamping to [0.25, 1]. For example, 0.1
             // becomes 0.25.
-            settings.WindowOpacity = Net48Compat.Clamp(
+            settings.WindowOpacity = Math.Clamp(
                 double.IsNaN(settings.WindowOpacity) ? 0.8 : settings.WindowOpacity,
                 0.25,
                 1d);
-            settings.EdgeStripThickness = Net48Compat.Clamp(
+            settings.EdgeStripThickness = Math.Clamp(
                 settings.EdgeStripThickness,
                 10,
                 28);
-            settings.ScreenshotCacheMaxMb = Net48Compat.Clamp(
+            settings.ScreenshotCacheMaxMb = Math.Clamp(
                 settings.ScreenshotCacheMaxMb,
                 10,
                 2048);

@@ -16,8 +16,8 @@ namespace CynoTra.Services
         /// whatever formats they came from.
         /// </summary>
         public static string ComputeTextHash(string text){
-            return Net48Compat.ToHexString(
-                Net48Compat.Sha256Hash(System.Text.Encoding.UTF8.GetBytes(text)));
+            return Convert.ToHexString(
+                SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
         }
 
         public static string ComputeFormatsHash(IReadOnlyList<ClipFormatData> formats)
@@ -39,7 +39,7 @@ namespace CynoTra.Services
                     hasher.AppendData(format.RawData);
                 }
                 var hash = hasher.GetHashAndReset();
-                return Net48Compat.ToHexString(hash);
+                return Convert.ToHexString(hash);
             }
         }
 
@@ -60,7 +60,7 @@ namespace CynoTra.Services
 
             int score = 0;
             if (text.Contains("=>") || text.Contains("->") || text.Contains("::")) score += 2;
-            if (text.Contains(";\n") || text.Contains(";\r\n") || Net48Compat.EndsWith(text.TrimEnd(), ';')) score++;
+            if (text.Contains(";\n") || text.Contains(";\r\n") || text.TrimEnd().EndsWith(';')) score++;
             if (text.Contains('{') && text.Contains('}')) score += 2;
             if (CodeKeywordPattern.IsMatch(text)) score += 2;
             if (text.Contains("    ") || text.Contains('\t')) score++;

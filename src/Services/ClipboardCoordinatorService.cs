@@ -92,7 +92,7 @@ namespace CynoTra.Services
             uint currentSeq = Win32Clipboard.GetClipboardSequenceNumber();
             // Any later clipboard change alters the sequence number, so a match means nothing else
             // has written since our own write.
-            long now = Net48Compat.TickCount64;
+            long now = Environment.TickCount64;
             
             // Ignore the notification caused by our own write for 1200 ms
             if (currentSeq == _lastSelfWriteSeq && (now - _lastSelfWriteTick) < 1200)
@@ -201,7 +201,7 @@ namespace CynoTra.Services
                     // Read immediately after the write, so the update it causes is recognised
                     // within the 1200 ms window.
                     _lastSelfWriteSeq = Win32Clipboard.GetClipboardSequenceNumber();
-                    _lastSelfWriteTick = Net48Compat.TickCount64;
+                    _lastSelfWriteTick = Environment.TickCount64;
                 }
                 return success;
             }
@@ -232,7 +232,7 @@ namespace CynoTra.Services
                 if (success)
                 {
                     _lastSelfWriteSeq = Win32Clipboard.GetClipboardSequenceNumber();
-                    _lastSelfWriteTick = Net48Compat.TickCount64;
+                    _lastSelfWriteTick = Environment.TickCount64;
                 }
                 return success;
             }
@@ -356,7 +356,7 @@ namespace CynoTra.Services
                 if (success)
                 {
                     _lastSelfWriteSeq = Win32Clipboard.GetClipboardSequenceNumber();
-                    _lastSelfWriteTick = Net48Compat.TickCount64;
+                    _lastSelfWriteTick = Environment.TickCount64;
                     // The use count rises only after a successful write.
                     _library.IncrementUseCount(itemId);
                 }
@@ -374,7 +374,7 @@ namespace CynoTra.Services
         /// </summary>
         private AppProfile ResolveOriginApp()
         {
-            int ownPid = Net48Compat.CurrentProcessId;
+            int ownPid = Environment.ProcessId;
 
             IntPtr fg = Win32WindowHook.GetForegroundWindow();
             if (fg != IntPtr.Zero && !Win32WindowHook.IsIgnoredSystemShellWindow(fg))

@@ -51,7 +51,7 @@ namespace CynoTra.Services
             var clampedLeft = Clamp(currentLeft, workArea.Left, System.Math.Max(workArea.Left, workArea.Right  - windowSize.Width));
             // The visible strip is stripThickness clamped to 8..28, plus the shadow margin.
             // Thickness 4 with a shadow of 10 gives 18.
-            var margin = Net48Compat.Clamp(stripThickness, 8.0, 28.0) + System.Math.Max(0.0, shadowMargin);
+            var margin = System.Math.Clamp(stripThickness, 8.0, 28.0) + System.Math.Max(0.0, shadowMargin);
 
             switch (edge){
                 case DockEdge.Left:

@@ -27,7 +27,7 @@ namespace CynoTra.Services
         public ForegroundTrackerService(IClipLibraryService library, IAppSettingsStore settingsStore){
             _library = library;
             _settingsStore = settingsStore;
-            _ownProcessId = Net48Compat.CurrentProcessId;
+            _ownProcessId = Environment.ProcessId;
             _settingsStore.SettingsChanged += OnSettingsChanged;
         }
 

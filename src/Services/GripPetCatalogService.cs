@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
@@ -84,10 +85,10 @@ namespace CynoTra.Services
                             // Ordinal substring checks against exact text, spacing included. A
                             // file lacking any of these markers, or one that cannot be read, is
                             // overwritten with the built-in definition, and edits to it are lost.
-                            if (!Net48Compat.Contains(current, "\"schemaVersion\": 2", StringComparison.Ordinal)
-                                || !Net48Compat.Contains(current, "\"hungry\"", StringComparison.Ordinal)
-                                || !Net48Compat.Contains(current, "\"full\"", StringComparison.Ordinal)
-                                || !Net48Compat.Contains(current, "\"satisfied\"", StringComparison.Ordinal))
+                            if (!current.Contains("\"schemaVersion\": 2", StringComparison.Ordinal)
+                                || !current.Contains("\"hungry\"", StringComparison.Ordinal)
+                                || !current.Contains("\"full\"", StringComparison.Ordinal)
+                                || !current.Contains("\"satisfied\"", StringComparison.Ordinal))
                             {
                                 rewrite = true;
                             }
@@ -649,8 +650,8 @@ namespace CynoTra.Services
             def.Mode = string.IsNullOrWhiteSpace(def.Mode) ? "dots" : def.Mode.Trim().ToLowerInvariant();
             // Non-positive fps becomes 8, then the range is 0.5–24: 60 becomes 24 and 0.1 becomes
             // 0.5. Bounce is kept within 0–3 px.
-            def.Fps = Net48Compat.Clamp(def.Fps <= 0 ? 8.0 : def.Fps, 0.5, 24.0);
-            def.BouncePx = Net48Compat.Clamp(def.BouncePx, 0, 3);
+            def.Fps = Math.Clamp(def.Fps <= 0 ? 8.0 : def.Fps, 0.5, 24.0);
+            def.BouncePx = Math.Clamp(def.BouncePx, 0, 3);
             if (string.IsNullOrWhiteSpace(def.Name))
                 def.Name = string.IsNullOrWhiteSpace(def.NameEn) ? "Custom Pet" : def.NameEn;
             if (string.IsNullOrWhiteSpace(def.NameEn))
@@ -1007,7 +1008,7 @@ namespace CynoTra.Services
             // "pet-" followed by the first 4 bytes of the name's SHA-256 in hex, so the same file
             // gets the same id on every reload and different names get different ids.
             return string.IsNullOrEmpty(result)
-                ? "pet-" + Net48Compat.ToHexString(Net48Compat.Sha256Hash(Encoding.UTF8.GetBytes(raw.Trim()))).Substring(0, 8).ToLowerInvariant()
+                ? "pet-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw.Trim()))).Substring(0, 8).ToLowerInvariant()
                 : result;
         }
     }

@@ -83,9 +83,9 @@ public sealed class ScreenshotCacheService : IScreenshotCacheService
             {
                 var kw = searchKeyword!.Trim();
                 q = q.Where(e =>
-                    Net48Compat.Contains(e.TargetAppName, kw, StringComparison.OrdinalIgnoreCase) ||
-                    Net48Compat.Contains(e.TargetAppKey, kw, StringComparison.OrdinalIgnoreCase) ||
-                    Net48Compat.Contains(e.TargetWindowTitle, kw, StringComparison.OrdinalIgnoreCase));
+                    e.TargetAppName?.Contains(kw, StringComparison.OrdinalIgnoreCase) == true ||
+                    e.TargetAppKey?.Contains(kw, StringComparison.OrdinalIgnoreCase) == true ||
+                    e.TargetWindowTitle?.Contains(kw, StringComparison.OrdinalIgnoreCase) == true);
             }
             return q
                 .OrderByDescending(e => e.CapturedAtUtc)

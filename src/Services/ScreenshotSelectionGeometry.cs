@@ -100,15 +100,15 @@ public static class ScreenshotSelectionGeometry
     {
         // Only the current point is clamped. Start points are used as passed, and the results are
         // clamped again below.
-        var cx = Net48Compat.Clamp(curX, 0, Math.Max(0, maxWidth));
-        var cy = Net48Compat.Clamp(curY, 0, Math.Max(0, maxHeight));
+        var cx = Math.Clamp(curX, 0, Math.Max(0, maxWidth));
+        var cy = Math.Clamp(curY, 0, Math.Max(0, maxHeight));
 
         if (mode == SelectionDragMode.NewSelection)
         {
-            var x1 = Net48Compat.Clamp(Math.Min(startX, cx), 0, maxWidth);
-            var y1 = Net48Compat.Clamp(Math.Min(startY, cy), 0, maxHeight);
-            var x2 = Net48Compat.Clamp(Math.Max(startX, cx), 0, maxWidth);
-            var y2 = Net48Compat.Clamp(Math.Max(startY, cy), 0, maxHeight);
+            var x1 = Math.Clamp(Math.Min(startX, cx), 0, maxWidth);
+            var y1 = Math.Clamp(Math.Min(startY, cy), 0, maxHeight);
+            var x2 = Math.Clamp(Math.Max(startX, cx), 0, maxWidth);
+            var y2 = Math.Clamp(Math.Max(startY, cy), 0, maxHeight);
             return new SelectionBounds(x1, y1, x2 - x1, y2 - y1);
         }
 
@@ -118,8 +118,8 @@ public static class ScreenshotSelectionGeometry
             // stays inside. If it is wider than the area, X is pinned at 0.
             var dx = curX - startX;
             var dy = curY - startY;
-            var x = Net48Compat.Clamp(origin.X + dx, 0, Math.Max(0, maxWidth - origin.Width));
-            var y = Net48Compat.Clamp(origin.Y + dy, 0, Math.Max(0, maxHeight - origin.Height));
+            var x = Math.Clamp(origin.X + dx, 0, Math.Max(0, maxWidth - origin.Width));
+            var y = Math.Clamp(origin.Y + dy, 0, Math.Max(0, maxHeight - origin.Height));
             return new SelectionBounds(x, y, origin.Width, origin.Height);
         }
 

@@ -36,7 +36,7 @@ public static class StartupService
             key.DeleteValue(LegacyValueName, throwOnMissingValue: false);
             if (enabled)
             {
-                var processPath = Net48Compat.CurrentProcessPath;
+                var processPath = System.Environment.ProcessPath;
                 if (string.IsNullOrWhiteSpace(processPath))
                 {
                     return;

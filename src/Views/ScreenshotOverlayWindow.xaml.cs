@@ -267,12 +267,12 @@ namespace CynoTra.Views
                 return;
             }
 
-            double left = Net48Compat.Clamp(b.X, 0, w);
-            double top = Net48Compat.Clamp(b.Y, 0, h);
+            double left = Math.Clamp(b.X, 0, w);
+            double top = Math.Clamp(b.Y, 0, h);
             // Right and bottom are clamped against left and top, not against zero. This keeps
             // every width and height non-negative when the bounds lie partly outside the window.
-            double right = Net48Compat.Clamp(b.Right, left, w);
-            double bottom = Net48Compat.Clamp(b.Bottom, top, h);
+            double right = Math.Clamp(b.Right, left, w);
+            double bottom = Math.Clamp(b.Bottom, top, h);
 
             double ih = Math.Max(0, bottom - top);
 
@@ -1143,8 +1143,8 @@ namespace CynoTra.Views
                 return;
             }
 
-            double x = Net48Compat.Clamp(pt.X, 0, ActualWidth);
-            double y = Net48Compat.Clamp(pt.Y, 0, ActualHeight);
+            double x = Math.Clamp(pt.X, 0, ActualWidth);
+            double y = Math.Clamp(pt.Y, 0, ActualHeight);
 
             HorizontalGuideTransform.Y = y;
             VerticalGuideTransform.X = x;
@@ -1307,7 +1307,7 @@ namespace CynoTra.Views
             // The badge sits above the bounds when there are 32 DIP of room, otherwise just inside
             // the top edge.
             double badgeTop = y >= 32 ? y - 30 : y + 6;
-            double badgeLeft = Net48Compat.Clamp(x, 4, Math.Max(4, ActualWidth - 180));
+            double badgeLeft = Math.Clamp(x, 4, Math.Max(4, ActualWidth - 180));
             Canvas.SetLeft(SizeBadge, badgeLeft);
             Canvas.SetTop(SizeBadge, badgeTop);
         }
@@ -1424,7 +1424,7 @@ namespace CynoTra.Views
             SizeBadge.Visibility = System.Windows.Visibility.Visible;
 
             double badgeTop = bounds.Y >= 32 ? bounds.Y - 30 : bounds.Y + 6;
-            double badgeLeft = Net48Compat.Clamp(bounds.X, 4, Math.Max(4, ActualWidth - 200));
+            double badgeLeft = Math.Clamp(bounds.X, 4, Math.Max(4, ActualWidth - 200));
             Canvas.SetLeft(SizeBadge, badgeLeft);
             Canvas.SetTop(SizeBadge, badgeTop);
         }
@@ -1495,7 +1495,7 @@ namespace CynoTra.Views
             // width, and centred on it otherwise. Example: selection right edge 900, width 600,
             // toolbar 540 wide, so left = 900 - 540 = 360.
             double left = desiredWidth <= b.Width ? b.Right - desiredWidth : b.X + (b.Width - desiredWidth) * 0.5;
-            left = Net48Compat.Clamp(left, 8, Math.Max(8, ActualWidth - desiredWidth - 8));
+            left = Math.Clamp(left, 8, Math.Max(8, ActualWidth - desiredWidth - 8));
             double top;
 
             if (b.Bottom + 10 + desiredHeight <= ActualHeight - 8)

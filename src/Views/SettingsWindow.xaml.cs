@@ -95,7 +95,7 @@ namespace CynoTra.Views
                 UnpinOnExitCheckBox.IsChecked = s.UnpinWindowsOnExit;
                 CollapseDelayBox.Text = s.CollapseDelayMs.ToString();
                 // 透明效果：初始化滑块。
-                OpacitySlider.Value = Net48Compat.Clamp(s.WindowOpacity, 0.25, 1.0);
+                OpacitySlider.Value = Math.Clamp(s.WindowOpacity, 0.25, 1.0);
                 OpacityValueText.Text = $"{(int)Math.Round(OpacitySlider.Value * 100)}%";
                 OpacitySlider.ValueChanged += (_, __) =>
                 {
@@ -244,7 +244,7 @@ namespace CynoTra.Views
                     s.CollapseDelayMs = collapseDelay;
 
                 // 透明效果落库，再 clamp 一次防止超出范围的值。
-                s.WindowOpacity = Net48Compat.Clamp(OpacitySlider.Value, 0.25, 1.0);
+                s.WindowOpacity = Math.Clamp(OpacitySlider.Value, 0.25, 1.0);
 
                 // "用户文件"：握柄宠物
                 var gripPetTag = (GripPetComboBox.SelectedItem as ComboBoxItem)?.Tag as string;
@@ -268,7 +268,7 @@ namespace CynoTra.Views
                 // "用户文件"：缓冲目录。容量最低 10 MB
                 s.EnableScreenshotCache = EnableShotCacheCheckBox.IsChecked == true;
                 if (int.TryParse(ShotCacheMaxMbBox.Text.Trim(), out var scacheMb) && scacheMb >= 10)
-                    s.ScreenshotCacheMaxMb = Net48Compat.Clamp(scacheMb, 10, 2048);
+                    s.ScreenshotCacheMaxMb = Math.Clamp(scacheMb, 10, 2048);
 
                 s.IgnoredProcesses = IgnoredProcessesBox.Text
                     .Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries)

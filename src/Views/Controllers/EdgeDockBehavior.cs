@@ -313,7 +313,7 @@ public sealed class EdgeDockBehavior : IDisposable
             return;
         }
 
-        long now = Net48Compat.TickCount64;
+        long now = Environment.TickCount64;
         // The first tick outside only records the time, so collapse waits whole poll intervals.
         // With a 300 ms delay and 120 ms polling, collapse comes 360 ms after the first outside
         // tick.
@@ -420,7 +420,7 @@ public sealed class EdgeDockBehavior : IDisposable
     {
         // The opacity setting is clamped to 0.25–1.0. A setting of 0.1 gives 0.25.
         double targetOpacity = collapsed
-            ? Net48Compat.Clamp(_settingsStore.Current.WindowOpacity, 0.25, 1.0)
+            ? Math.Clamp(_settingsStore.Current.WindowOpacity, 0.25, 1.0)
             : 1.0;
 
         // Skips near-equal values so repeated notifications do not restart the fade.

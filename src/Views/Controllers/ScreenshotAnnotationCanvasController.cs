@@ -261,8 +261,8 @@ namespace CynoTra.Views.Controllers
             if (!_isDrawing || _previewElement == null)
                 return;
 
-            double localX = Net48Compat.Clamp(overlayPt.X - _selectionX, 0, _canvas.Width);
-            double localY = Net48Compat.Clamp(overlayPt.Y - _selectionY, 0, _canvas.Height);
+            double localX = Math.Clamp(overlayPt.X - _selectionX, 0, _canvas.Width);
+            double localY = Math.Clamp(overlayPt.Y - _selectionY, 0, _canvas.Height);
 
             switch (ActiveTool)
             {
@@ -322,8 +322,8 @@ namespace CynoTra.Views.Controllers
             // The flag is cleared first, so any further mouse-up without a new mouse-down returns
             // immediately.
             _isDrawing = false;
-            double localX = Net48Compat.Clamp(overlayPt.X - _selectionX, 0, _canvas.Width);
-            double localY = Net48Compat.Clamp(overlayPt.Y - _selectionY, 0, _canvas.Height);
+            double localX = Math.Clamp(overlayPt.X - _selectionX, 0, _canvas.Width);
+            double localY = Math.Clamp(overlayPt.Y - _selectionY, 0, _canvas.Height);
             var end = new AnnotationPoint(localX, localY);
 
             var pendingEl = _previewElement;
@@ -602,8 +602,8 @@ namespace CynoTra.Views.Controllers
             // Leaves about 110 DIP to the right for the box. The Y clamp centres the box
             // vertically on the click. Max(2, ...) keeps each upper bound at or above the lower
             // bound of 2 on a tiny canvas.
-            double clampedX = Net48Compat.Clamp(localX, 2, Math.Max(2, _canvas.Width - 110));
-            double clampedY = Net48Compat.Clamp(localY - fontSize * 0.5, 2, Math.Max(2, _canvas.Height - fontSize - 10));
+            double clampedX = Math.Clamp(localX, 2, Math.Max(2, _canvas.Width - 110));
+            double clampedY = Math.Clamp(localY - fontSize * 0.5, 2, Math.Max(2, _canvas.Height - fontSize - 10));
             _activeTextPos = new AnnotationPoint(clampedX, clampedY);
 
             var tb = new TextBox
@@ -666,14 +666,14 @@ namespace CynoTra.Views.Controllers
             // Maps the region back to source pixels through overlay coordinates: (selection origin
             // + local offset) * scale. Example: selection at (100, 50), local (10, 20), scale 1.5
             // gives srcX = 165 and srcY = 105. A local width of 40 gives srcW = 60.
-            int srcX = Net48Compat.Clamp((int)Math.Round((_selectionX + localX) * _scaleX), 0,
+            int srcX = Math.Clamp((int)Math.Round((_selectionX + localX) * _scaleX), 0,
                                          Math.Max(0, _sourcePixelWidth - 1));
-            int srcY = Net48Compat.Clamp((int)Math.Round((_selectionY + localY) * _scaleY), 0,
+            int srcY = Math.Clamp((int)Math.Round((_selectionY + localY) * _scaleY), 0,
                                          Math.Max(0, _sourcePixelHeight - 1));
             // srcW and srcH are kept at 1 or more and within the pixels remaining after srcX/srcY,
             // so every row copy below stays inside the source buffer.
-            int srcW = Net48Compat.Clamp((int)Math.Round(localW * _scaleX), 1, _sourcePixelWidth - srcX);
-            int srcH = Net48Compat.Clamp((int)Math.Round(localH * _scaleY), 1, _sourcePixelHeight - srcY);
+            int srcW = Math.Clamp((int)Math.Round(localW * _scaleX), 1, _sourcePixelWidth - srcX);
+            int srcH = Math.Clamp((int)Math.Round(localH * _scaleY), 1, _sourcePixelHeight - srcY);
 
             // The destination is tightly packed (srcW * 4 bytes per row), unlike the source, whose
             // stride may include row padding.
@@ -747,7 +747,7 @@ namespace CynoTra.Views.Controllers
 
             // Head length is stroke * 4.4, at least 12 and at most 55% of the arrow length.
             // Example: stroke 3.5 and length 100 give 15.4, with a half-width of about 7.4.
-            double headLength = Net48Compat.Clamp(stroke * 4.4, 12, Math.Max(12, len * 0.55));
+            double headLength = Math.Clamp(stroke * 4.4, 12, Math.Max(12, len * 0.55));
             double halfHead = headLength * 0.48;
             double halfBody = stroke * 0.5;
             // The shaft ends 72% of the head length back from the tip, inside the triangle, so the

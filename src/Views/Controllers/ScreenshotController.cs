@@ -475,7 +475,7 @@ namespace CynoTra.Views.Controllers
 
             if (hwnd != IntPtr.Zero && hwnd != hostHwnd)
             {
-                var resolved = Win32WindowHook.ResolveAppFromWindow(hwnd, Net48Compat.CurrentProcessId);
+                var resolved = Win32WindowHook.ResolveAppFromWindow(hwnd, Environment.ProcessId);
                 // This title is used only when the window resolves to an app.
                 var title = Win32TopmostWindow.GetWindowTitle(hwnd);
                 if (resolved is not null)

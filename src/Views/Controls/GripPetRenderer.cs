@@ -58,7 +58,7 @@ namespace CynoTra.Views.Controls
         {
             // Fps is clamped to 0.5..24 before conversion. For example, 8 fps gives 125 ms, 60 fps
             // is clamped to 24 and gives 42 ms, and 0.25 fps is clamped to 0.5 and gives 2000 ms.
-            return Math.Max(35, (int)Math.Round(1000.0 / Net48Compat.Clamp(fps, 0.5, 24)));
+            return Math.Max(35, (int)Math.Round(1000.0 / Math.Clamp(fps, 0.5, 24)));
         }
 
         /// <summary>
