@@ -192,8 +192,7 @@ var legacyIds = new List<long>();
     /// </summary>
     private static void EnsureFavoriteColumnExists(SqliteConnection conn)
     {
-        var addCol = TableHasColumn(conn, "clip_items", "is_favorite");
-        if (!addCol)
+        if (!TableHasColumn(conn, "clip_items", "is_favorite"))
         {
             using var alter = conn.CreateCommand();
             alter.CommandText = "ALTER TABLE clip_items ADD COLUMN is_favorite INTEGER NOT NULL DEFAULT 0;";
