@@ -1352,8 +1352,7 @@ var legacyIds = new List<long>();
             // Reopens the connection and brings the copied file up to the current schema. This
             // adds columns, places unsorted rows and restores the global app row.
             Initialize();
-            var stats = GetStats();
-            return (int)stats.totalItems;
+            return (int)GetStats().totalItems;
         }
 
         // All writes go into one transaction on the live database, while the backup is opened
