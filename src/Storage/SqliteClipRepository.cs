@@ -872,8 +872,8 @@ var legacyIds = new List<long>();
                   updated_at = $now
               WHERE id = $id;";
 
-            command.Parameters.AddWithValue("$title", string.IsNullOrWhiteSpace(title) ? (object)DBNull.Value : title.Trim());
-            command.Parameters.AddWithValue("$note", string.IsNullOrWhiteSpace(note) ? (object)DBNull.Value : note.Trim());
+            command.Parameters.AddWithValue("$title", string.IsNullOrWhiteSpace(title) ? DBNull.Value : title.Trim());
+            command.Parameters.AddWithValue("$note", string.IsNullOrWhiteSpace(note) ? DBNull.Value : note.Trim());
             command.Parameters.AddWithValue("$plainText", plainText ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("$preview", previewText);
             command.Parameters.AddWithValue("$hash", contentHash);
@@ -1386,8 +1386,8 @@ var legacyIds = new List<long>();
                       VALUES ($k, $n, $e, $i, $p, $t);";
                     ins.Parameters.AddWithValue("$k", r.GetString(0));
                     ins.Parameters.AddWithValue("$n", r.GetString(1));
-                    ins.Parameters.AddWithValue("$e", r.IsDBNull(2) ? DBNull.Value : (object)r.GetString(2));
-                    ins.Parameters.AddWithValue("$i", r.IsDBNull(3) ? DBNull.Value : (object)(byte[])r[3]);
+                    ins.Parameters.AddWithValue("$e", r.IsDBNull(2) ? DBNull.Value : r.GetString(2));
+                    ins.Parameters.AddWithValue("$i", r.IsDBNull(3) ? DBNull.Value : (byte[])r[3]);
                     ins.Parameters.AddWithValue("$p", r.GetString(4));
                     ins.Parameters.AddWithValue("$t", r.GetInt64(5));
                     ins.ExecuteNonQuery();
