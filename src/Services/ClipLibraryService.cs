@@ -100,10 +100,10 @@ namespace CynoTra.Services
         }
 
         public int ClearUnpinnedHistory(string? profileKey = null){
-            var c = _repository.ClearUnpinnedHistory(profileKey);
+            var removed = _repository.ClearUnpinnedHistory(profileKey);
             // The event fires only when at least one item was removed.
-            if (c > 0) LibraryChanged?.Invoke(this, System.EventArgs.Empty);
-            return c;
+            if (removed > 0) LibraryChanged?.Invoke(this, System.EventArgs.Empty);
+            return removed;
         }
 
         public void ApplyAppGroupMappings(IReadOnlyDictionary<string, string> mappings){
@@ -131,12 +131,12 @@ namespace CynoTra.Services
         public void ExportSingleFileBackup(string destinationPath) => _repository.ExportSingleFileBackup(destinationPath);
 
         public int ImportBackup(string sourcePath, bool merge){
-            var c = _repository.ImportBackup(sourcePath, merge);
+            var imported = _repository.ImportBackup(sourcePath, merge);
             // Only a replacing import reloads settings. The event still fires when zero items were
             // imported.
             if (!merge) _settingsStore.Reload();
             LibraryChanged?.Invoke(this, System.EventArgs.Empty);
-            return c;
+            return imported;
         }
     }
 }
