@@ -26,7 +26,7 @@ namespace CynoTra.Services
                 // Sorting makes the hash independent of the order the formats arrive in. D8
                 // padding keeps ordinal order numeric: id 13 gives "S:00000013", which sorts
                 // before "S:00049158". All custom ("C:") entries sort before standard ones.
-                var ordered = formats.OrderBy<ClipFormatData, string>(
+                var ordered = formats.OrderBy(
                         f => f.IsCustom ? "C:" + f.FormatName : "S:" + $"{f.FormatId:D8}",
                         StringComparer.Ordinal);
                 foreach (var format in ordered){
