@@ -38,8 +38,7 @@ namespace CynoTra.Services
                     hasher.AppendData(metaPart);
                     hasher.AppendData(format.RawData);
                 }
-                var hash = hasher.GetHashAndReset();
-                return Convert.ToHexString(hash);
+                return Convert.ToHexString(hasher.GetHashAndReset());
             }
         }
 
