@@ -46,14 +46,14 @@ namespace CynoTra.Services
             };
 
             // Pick representation priority
-            var unicodeFmt = formats.FirstOrDefault(f => f.FormatId == 13 && !f.IsCustom);
+            var unicodeFmt = formats.FirstOrDefault(f => f.FormatId == ClipboardFormatIds.UnicodeText && !f.IsCustom);
             // The IsCustom check limits ids 1, 13, 15, 8 and 17 to the standard Win32 formats.
             // PNG, HTML and RTF are registered formats whose ids vary per session, so they are
             // matched by name.
-            var textFmt = formats.FirstOrDefault(f => f.FormatId == 1 && !f.IsCustom);
-            var hDropFmt = formats.FirstOrDefault(f => f.FormatId == 15 && !f.IsCustom);
-            var dibFmt = formats.FirstOrDefault(f => f.FormatId == 8 && !f.IsCustom);
-            var dibV5Fmt = formats.FirstOrDefault(f => f.FormatId == 17 && !f.IsCustom);
+            var textFmt = formats.FirstOrDefault(f => f.FormatId == ClipboardFormatIds.Text && !f.IsCustom);
+            var hDropFmt = formats.FirstOrDefault(f => f.FormatId == ClipboardFormatIds.HDrop && !f.IsCustom);
+            var dibFmt = formats.FirstOrDefault(f => f.FormatId == ClipboardFormatIds.Dib && !f.IsCustom);
+            var dibV5Fmt = formats.FirstOrDefault(f => f.FormatId == ClipboardFormatIds.DibV5 && !f.IsCustom);
             var pngFmt = formats.FirstOrDefault(f => string.Equals(f.FormatName, "PNG", StringComparison.OrdinalIgnoreCase));
             var richTextHtml = formats.FirstOrDefault(f => string.Equals(f.FormatName, "HTML Format", StringComparison.OrdinalIgnoreCase));
             var rtfFmt = formats.FirstOrDefault(f => string.Equals(f.FormatName, "Rich Text Format", StringComparison.OrdinalIgnoreCase));

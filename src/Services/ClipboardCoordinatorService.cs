@@ -217,8 +217,8 @@ namespace CynoTra.Services
 
             var textFormat = new ClipFormatData
             {
-                FormatId = 13, // CF_UNICODETEXT
-                FormatName = ClipboardFormatIds.ResolveStandardName(13),
+                FormatId = ClipboardFormatIds.UnicodeText, // CF_UNICODETEXT
+                FormatName = ClipboardFormatIds.ResolveStandardName(ClipboardFormatIds.UnicodeText),
                 IsCustom = false,
                 RawData = ClipContentHelper.EncodeUnicodeClipboardBytes(text)
             };
@@ -291,8 +291,8 @@ namespace CynoTra.Services
             {
                 formats.Add(new ClipFormatData
                 {
-                    FormatId = 8, // CF_DIB
-                    FormatName = ClipboardFormatIds.ResolveStandardName(8),
+                    FormatId = ClipboardFormatIds.Dib, // CF_DIB
+                    FormatName = ClipboardFormatIds.ResolveStandardName(ClipboardFormatIds.Dib),
                     IsCustom = false,
                     RawData = dibBytes
                 });
@@ -335,8 +335,8 @@ namespace CynoTra.Services
                 {
                     new ClipFormatData
                     {
-                        FormatId = 13,
-                        FormatName = ClipboardFormatIds.ResolveStandardName(13),
+                        FormatId = ClipboardFormatIds.UnicodeText,
+                        FormatName = ClipboardFormatIds.ResolveStandardName(ClipboardFormatIds.UnicodeText),
                         IsCustom = false,
                         RawData = ClipContentHelper.EncodeUnicodeClipboardBytes(item.PlainText)
                     }
