@@ -75,7 +75,7 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
     {
         // Targets are clamped to 1..99, and level 1 needs 0 total XP. For example, level 3 needs
         // 20 + 48 = 68.
-        var clamped = Math.Max(1, Math.Min(99, targetLevel));
+        var clamped = Math.Max(1, Math.Min(MaxLevel, targetLevel));
         double total = 0;
         for (var lv = 1; lv < clamped; lv++)
             total += XpRequiredForLevelUp(lv);
@@ -201,7 +201,7 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
             var (level, _, _) = ComputeLevel(p.TotalXp);
             // The unlock is sticky: once the highest level reached is 5 or more, decay below that
             // level does not relock the icon.
-            return p.HighestLevelReached >= 5 || level >= 5;
+            return p.HighestLevelReached >= IconUnlockLevel || level >= IconUnlockLevel;
         }
     }
 

@@ -207,7 +207,7 @@ namespace CynoTra.Views.Controls {
         /// 20000 ms left gives linear 0.2 and a result of 0.104.
         /// </summary>
         public static double ComputeMoodFadeProgress(long nowUtcMs, long moodUntilUtcMs) {
-            const double window = 25000.0;
+            const double window = MoodFadeWindowMs;
             var timeLeft = moodUntilUtcMs - nowUtcMs;
             if (timeLeft >= window) return 0;
             if (timeLeft <= 0) return 1;
@@ -342,7 +342,7 @@ namespace CynoTra.Views.Controls {
             // 30 minutes after the bus's last interaction while asleep. Every other state returns
             // without a timer.
             if (currentState == GripPetState.Idle) msUntil = IdleSleepMs - (now - _lastActivityUtcMs);
-            else if (currentState == GripPetState.Sleep) msUntil = 1800000 - (now - GripPetActivityBus.LastInteractionUtcMs);
+            else if (currentState == GripPetState.Sleep) msUntil = GripPetActivityBus.HungryThresholdMs - (now - GripPetActivityBus.LastInteractionUtcMs);
             else return;
             // The threshold has already passed, so no timer is set and the state is left to the
             // next sync.
