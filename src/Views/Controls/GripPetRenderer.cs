@@ -148,7 +148,7 @@ namespace CynoTra.Views.Controls
             var feed = feedFrames == null
                 ? react
                 : RenderPixelFrameList(data.Width, data.Height, rgba, feedFrames, ResolveStateDelayMs(data.StateFps, GripPetState.Feed, Math.Max(45, (int)(defaultDelayMs * 0.85))));
-            var pet2 = petFrames == null
+            var pet = petFrames == null
                 ? react
                 : RenderPixelFrameList(data.Width, data.Height, rgba, petFrames, ResolveStateDelayMs(data.StateFps, GripPetState.Pet, Math.Max(45, (int)(defaultDelayMs * 0.9))));
             var hungry = hungryFrames == null
@@ -158,7 +158,7 @@ namespace CynoTra.Views.Controls
                 ? feed
                 : RenderPixelFrameList(data.Width, data.Height, rgba, fullFrames, ResolveStateDelayMs(data.StateFps, GripPetState.Full, Math.Max(60, (int)(defaultDelayMs * 1.1))));
             var satisfied = satisfiedFrames == null
-                ? pet2
+                ? pet
                 : RenderPixelFrameList(data.Width, data.Height, rgba, satisfiedFrames, ResolveStateDelayMs(data.StateFps, GripPetState.Satisfied, Math.Max(60, (int)(defaultDelayMs * 1.15))));
 
             // Arguments are positional in the order idle, react, drag, sleep, feed, pet, hungry,
@@ -169,7 +169,7 @@ namespace CynoTra.Views.Controls
                 drag,
                 sleep,
                 feed,
-                pet2,
+                pet,
                 hungry,
                 full,
                 satisfied);
