@@ -607,10 +607,10 @@ public partial class AppleGlowOverlayControl
 
         // Large windows start near the top-left corner, squashed ones at the
         // left edge, and all others at the top center.
-        var isPortrait = w >= 240 && h >= 240;
+        var isLargeWindow = w >= 240 && h >= 240;
         var isSquashed = w > h && h < 120;
-        var startX = isPortrait ? 26.0 : (isSquashed ? 20.0 : w * 0.5);
-        var startY = isPortrait ? 24.0 : (isSquashed ? h * 0.5 : 20.0);
+        var startX = isLargeWindow ? 26.0 : (isSquashed ? 20.0 : w * 0.5);
+        var startY = isLargeWindow ? 24.0 : (isSquashed ? h * 0.5 : 20.0);
 
         var palette = isWarm ? WarmSparkleBrushes : NebulaSparkleBrushes;
         // Every child of the canvas counts toward the cap. Example: 10 live particles leave 4
@@ -662,7 +662,7 @@ public partial class AppleGlowOverlayControl
 
             double targetX;
             double targetY;
-            if (isPortrait)
+            if (isLargeWindow)
             {
                 // Fan out from the corner at an angle between -10° and 78°.
                 var angle = (-10 + _rng.NextDouble() * 88) * Math.PI / 180;
