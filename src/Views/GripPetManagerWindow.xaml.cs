@@ -120,7 +120,7 @@ namespace CynoTra.Views
             RefreshStageInspector();
         }
 
-        /// <summary>刷新上部宠物舞台（大预览及企鹅独有专属等级属性）。</summary>
+        /// <summary>刷新上部宠物舞台（大预览及可养成宠物独有专属等级属性）。</summary>
         private void RefreshStageInspector()
         {
             var pet = _activePet;
@@ -133,17 +133,17 @@ namespace CynoTra.Views
             StagePreview.PreviewState = _selectedPreviewState;
 
             _activeSnapshot = _growth?.GetSnapshot(pet);
-            var isPenguin = _activeSnapshot != null && _activeSnapshot.IsSupported;
+            var isGrowthSupported = _activeSnapshot != null && _activeSnapshot.IsSupported;
 
-            StageNameText.Text = isPenguin
+            StageNameText.Text = isGrowthSupported
                 ? _activeSnapshot.DisplayName
                 : GripPetCatalogService.GetLocalizedName(pet);
 
-            StageLevelBadge.Visibility = isPenguin ? Visibility.Visible : Visibility.Collapsed;
-            RenamePanel.Visibility = isPenguin ? Visibility.Visible : Visibility.Collapsed;
-            GrowthPanel.Visibility = isPenguin ? Visibility.Visible : Visibility.Collapsed;
+            StageLevelBadge.Visibility = isGrowthSupported ? Visibility.Visible : Visibility.Collapsed;
+            RenamePanel.Visibility = isGrowthSupported ? Visibility.Visible : Visibility.Collapsed;
+            GrowthPanel.Visibility = isGrowthSupported ? Visibility.Visible : Visibility.Collapsed;
 
-            if (isPenguin && _activeSnapshot != null)
+            if (isGrowthSupported && _activeSnapshot != null)
             {
                 StageLevelText.Text = $"Lv.{_activeSnapshot.Level}";
                 CustomNameBox.Text = _activeSnapshot.CustomName;
@@ -381,15 +381,15 @@ namespace CynoTra.Views
                 grid.Children.Add(deleteButton);
             }
 
-            // 姓名/编号行（企鹅时优先显示自定义别名）
+            // 姓名/编号行（可养成宠物时优先显示自定义别名）
             var petSnap = _growth?.GetSnapshot(pet);
-            var petIsPenguin = petSnap != null && petSnap.IsSupported;
+            var petGrowthSupported = petSnap != null && petSnap.IsSupported;
             var isAppIcon = !string.IsNullOrWhiteSpace(_settingsStore.Current.AppIconPetId)
                             && string.Equals(_settingsStore.Current.AppIconPetId, pet.Id, StringComparison.OrdinalIgnoreCase);
 
             var nameText = new TextBlock
             {
-                Text = petIsPenguin ? petSnap.DisplayName : GripPetCatalogService.GetLocalizedName(pet),
+                Text = petGrowthSupported ? petSnap.DisplayName : GripPetCatalogService.GetLocalizedName(pet),
                 FontSize = 12,
                 FontWeight = isActive ? FontWeights.SemiBold : FontWeights.Medium,
                 Foreground = ThemePrimaryFgBrush,
@@ -401,7 +401,7 @@ namespace CynoTra.Views
             grid.Children.Add(nameText);
 
             string badge;
-            if (petIsPenguin && petSnap != null)
+            if (petGrowthSupported && petSnap != null)
             {
                 var lvText = isAppIcon ? $"★ Lv.{petSnap.Level}" : $"Lv.{petSnap.Level}";
                 badge = isActive
