@@ -1735,21 +1735,21 @@ internal static class BuiltInGripPetFactory
             int bodyCy = 17 + fishSquash - fishLift;
 
             // 底座坐垫
-            int dRodW = 26 - (fishLift > 1 ? 1 : 0);
-            // dRodW is used as the cushion's row. It is 26, or 25 when fishLift is above 1, so the
+            int cushionY = 26 - (fishLift > 1 ? 1 : 0);
+            // cushionY is used as the cushion's row. It is 26, or 25 when fishLift is above 1, so the
             // cushion rises with the higher drag frames.
-            c.FillEllipse(bodyCenterX, dRodW, 11, 3, 'O');
-            c.FillEllipse(bodyCenterX, dRodW, 10, 2, 'R');
+            c.FillEllipse(bodyCenterX, cushionY, 11, 3, 'O');
+            c.FillEllipse(bodyCenterX, cushionY, 10, 2, 'R');
             // 底座金色点缀
-            c.DrawLine(6, dRodW + 1, 22, dRodW + 1, 'D');
-            c.Set(7, dRodW, 'G');
-            c.Set(11, dRodW, 'G');
-            c.Set(15, dRodW, 'G');
-            c.Set(19, dRodW, 'G');
-            c.Set(22, dRodW, 'G');
+            c.DrawLine(6, cushionY + 1, 22, cushionY + 1, 'D');
+            c.Set(7, cushionY, 'G');
+            c.Set(11, cushionY, 'G');
+            c.Set(15, cushionY, 'G');
+            c.Set(19, cushionY, 'G');
+            c.Set(22, cushionY, 'G');
             // 底座两侧金球
-            c.FillRect(3, dRodW + 1, 2, 2, 'G');
-            c.FillRect(24, dRodW + 1, 2, 2, 'G');
+            c.FillRect(3, cushionY + 1, 2, 2, 'G');
+            c.FillRect(24, cushionY + 1, 2, 2, 'G');
 
             // 拍击形变压扁
             int wSquash = 9 + fishSquash;
