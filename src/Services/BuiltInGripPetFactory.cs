@@ -111,18 +111,18 @@ internal static class BuiltInGripPetFactory
             int cy = 17 + bodyDy;
             // The ear bases mirror each other. earSkew 1 gives 6 and 25, and earSkew -1 gives 4
             // and 27.
-            int earB = 5 + earSkew;
-            int earT = 26 - earSkew;
+            int leftEarX = 5 + earSkew;
+            int rightEarX = 26 - earSkew;
 
             // 耳朵
             int earTopY = dragPose ? 3 - 1 : 3 + bodyDy; // 拖拽时耳朵略高
             // While dragging, the ear tips stay at row 2 whatever bodyDy is, so they stretch as
             // the body bobs.
-            c.FillTriangle(earB, earTopY, 8, cy - 4, 13, cy - 6, 'Y');
+            c.FillTriangle(leftEarX, earTopY, 8, cy - 4, 13, cy - 6, 'Y');
             // The dark tip triangle is drawn over the yellow ear, so it must come after it.
-            c.FillTriangle(earB, earTopY, earB + 2, earTopY + 4, earB + 4, earTopY + 2, 'K');
-            c.FillTriangle(earT, earTopY, 23, cy - 4, 18, cy - 6, 'Y');
-            c.FillTriangle(earT, earTopY, earT - 2, earTopY + 4, earT - 4, earTopY + 2, 'K');
+            c.FillTriangle(leftEarX, earTopY, leftEarX + 2, earTopY + 4, leftEarX + 4, earTopY + 2, 'K');
+            c.FillTriangle(rightEarX, earTopY, 23, cy - 4, 18, cy - 6, 'Y');
+            c.FillTriangle(rightEarX, earTopY, rightEarX - 2, earTopY + 4, rightEarX - 4, earTopY + 2, 'K');
 
             // 尾巴（右下）
             int tailWig = (phase % 2 != 0) ? 1 : 0;
