@@ -2191,7 +2191,7 @@ internal static class BuiltInGripPetFactory
     {
         // Six frames. Their bases are idle 0, 5, 2 and then react 1, 2, 4. The treat is thrown,
         // flies in and reaches the mouth, and then the reaction plays.
-        var rows = new List<List<string>>(6);
+        var frames = new List<List<string>>(6);
         for (int phase = 0; phase < 6; phase++)
         {
             var baseFrame = phase switch
@@ -2247,9 +2247,9 @@ internal static class BuiltInGripPetFactory
                 canvas.DrawSparkle(6, 5, 'g');
             }
 
-            rows.Add(canvas.ToRows());
+            frames.Add(canvas.ToRows());
         }
-        return rows;
+        return frames;
     }
 
     /// <summary>
@@ -2258,7 +2258,7 @@ internal static class BuiltInGripPetFactory
     /// </summary>
     private static List<List<string>> BuildPettingFrames(List<List<string>> idleFrames, List<List<string>> reactFrames)
     {
-        var rows = new List<List<string>>(6);
+        var frames = new List<List<string>>(6);
         for (int phase = 0; phase < 6; phase++)
         {
             var baseFrame = phase switch
@@ -2303,9 +2303,9 @@ internal static class BuiltInGripPetFactory
                 canvas.DrawSparkle(5, 3, 'j');
             }
 
-            rows.Add(canvas.ToRows());
+            frames.Add(canvas.ToRows());
         }
-        return rows;
+        return frames;
     }
 
     /// <summary>
@@ -2352,7 +2352,7 @@ internal static class BuiltInGripPetFactory
     /// </summary>
     private static List<List<string>> BuildFullFrames(string id, List<List<string>> idleFrames, List<List<string>> reactFrames)
     {
-        var rows = new List<List<string>>(6);
+        var frames = new List<List<string>>(6);
         for (int phase = 0; phase < 6; phase++)
         {
             var baseFrame = phase % 2 == 0 ? reactFrames[Math.Min(4, reactFrames.Count - 1)] : idleFrames[Math.Min(3, idleFrames.Count - 1)];
@@ -2394,9 +2394,9 @@ internal static class BuiltInGripPetFactory
                 canvas.DrawSparkle(16, 3, 'g');
             }
 
-            rows.Add(canvas.ToRows());
+            frames.Add(canvas.ToRows());
         }
-        return rows;
+        return frames;
     }
 
     /// <summary>
@@ -2405,7 +2405,7 @@ internal static class BuiltInGripPetFactory
     /// </summary>
     private static List<List<string>> BuildSatisfiedFrames(List<List<string>> idleFrames, List<List<string>> reactFrames)
     {
-        var rows = new List<List<string>>(6);
+        var frames = new List<List<string>>(6);
         for (int phase = 0; phase < 6; phase++)
         {
             var baseFrame = phase switch
@@ -2445,9 +2445,9 @@ internal static class BuiltInGripPetFactory
                 canvas.DrawSparkle(27, 14, 'j');
             }
 
-            rows.Add(canvas.ToRows());
+            frames.Add(canvas.ToRows());
         }
-        return rows;
+        return frames;
     }
 
     /// <summary> 按宠物绘制专属投喂道具 </summary>
