@@ -817,7 +817,7 @@ namespace CynoTra.Services
                     if (pixelData.Frames.Count == 0 && (pixelData.States == null || pixelData.States.Count == 0))
                         return null;
 
-                    var pet = new GripPetDefinition
+                    return new GripPetDefinition
                     {
                         SchemaVersion = ReadIntProp(root, "schemaVersion", 2),
                         Id = ReadStringProp(root, "id") ?? string.Empty,
@@ -830,8 +830,6 @@ namespace CynoTra.Services
                         BouncePx = ReadDoubleProp(root, "bouncePx", 1.2),
                         Pixel = pixelData
                     };
-
-                    return pet;
                 }
             }
             catch
