@@ -14,7 +14,7 @@ using CynoTra.Services;
 namespace CynoTra.Views.Controllers
 {
     /// <summary>
-    /// 截图请求共享的标注工具叠加层状态与交互（设计 09 §4 Step 23）。
+    /// 截图请求共享的标注工具叠加层状态与交互。
     /// 由框选确认层与钉贴后的标注图钉窗口共同使用——两条路径的标注工具行为一致。
     /// </summary>
     public sealed class ScreenshotAnnotationCanvasController
@@ -236,7 +236,7 @@ namespace CynoTra.Views.Controllers
             }
             else if (ActiveTool == AnnotationTool.Mosaic)
             {
-                // 马赛克阶段 1（设计 09）：纯几何虚线框预览，绝不取样截图像素。
+                // 马赛克：纯几何虚线框预览，绝不取样截图像素。
                 var pendingRect = new Rectangle
                 {
                     Fill = new SolidColorBrush(Color.FromArgb(115, 29, 29, 31)),
@@ -366,7 +366,7 @@ namespace CynoTra.Views.Controllers
 
             if (ActiveTool == AnnotationTool.Mosaic)
             {
-                // 定稿时才采样一次源截图像素，生成最终马赛克图像（设计 09）
+                // 定稿时才采样一次源截图像素，生成最终马赛克图像
                 _canvas.Children.Remove(pendingEl);
                 var marqueeAnn = new ScreenshotAnnotation(
                     AnnotationTool.Mosaic, ActiveArgbColor, ActiveStrokeWidth,
@@ -728,7 +728,7 @@ namespace CynoTra.Views.Controllers
             el.Height = Math.Abs(y2 - y1);
         }
 
-        /// <summary>箭头实心闭合图形（设计 09 文档）：箭身 + 宽大三角箭头，与渲染器一致。</summary>
+        /// <summary>箭头实心闭合图形：箭身 + 宽大三角箭头，与渲染器一致。</summary>
         internal static Geometry BuildArrowGeometry(double x1, double y1, double x2, double y2, double stroke)
         {
             double diffX = x2 - x1;
