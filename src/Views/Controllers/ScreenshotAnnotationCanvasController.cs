@@ -524,13 +524,12 @@ namespace CynoTra.Views.Controllers
                 }
                 case AnnotationTool.Arrow:
                 {
-                    var arrowPath = new Path
+                    return new Path
                     {
                         Fill = CreateBrush(ann.ArgbColor),
                         Data = BuildArrowGeometry(ann.Start.X, ann.Start.Y, ann.End.X, ann.End.Y, ann.StrokeWidth),
                         IsHitTestVisible = false
                     };
-                    return arrowPath;
                 }
                 case AnnotationTool.Mosaic:
                     return BuildLiveMosaicVisual(ann);
