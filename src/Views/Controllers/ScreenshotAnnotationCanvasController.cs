@@ -676,15 +676,15 @@ namespace CynoTra.Views.Controllers
 
             // The destination is tightly packed (srcW * 4 bytes per row), unlike the source, whose
             // stride may include row padding.
-            int rgbStride = srcW * 4;
-            byte[] mosaicBgra = new byte[rgbStride * srcH];
+            int mosaicStride = srcW * 4;
+            byte[] mosaicBgra = new byte[mosaicStride * srcH];
             for (int row = 0; row < srcH; row++)
             {
                 // Each source pixel is 4 bytes, so the row offset is the row start plus srcX * 4.
                 // Only srcW * 4 bytes are copied per row, which stays inside the row because srcW
                 // was clamped to the width left after srcX.
                 int srcRowOffset = (srcY + row) * _sourceStride + (srcX << 2);
-                System.Buffer.BlockCopy(_sourcePixels, srcRowOffset, mosaicBgra, row * rgbStride, rgbStride);
+                System.Buffer.BlockCopy(_sourcePixels, srcRowOffset, mosaicBgra, row * mosaicStride, mosaicStride);
             }
 
             // The copied buffer's origin is the region's top-left corner, so the renderer gets a
@@ -695,12 +695,12 @@ namespace CynoTra.Views.Controllers
                 End = new AnnotationPoint(localW, localH)
             };
             ScreenshotAnnotationRenderer.RenderOntoBgra(
-                mosaicBgra, srcW, srcH, rgbStride, new[] { tempAnn },
+                mosaicBgra, srcW, srcH, mosaicStride, new[] { tempAnn },
                 _scaleX, _scaleY);
 
             // Bgr32 ignores the fourth byte, so the copied alpha values do not make the image
             // see-through.
-            var bmp = BitmapSource.Create(srcW, srcH, 96, 96, PixelFormats.Bgr32, null, mosaicBgra, rgbStride);
+            var bmp = BitmapSource.Create(srcW, srcH, 96, 96, PixelFormats.Bgr32, null, mosaicBgra, mosaicStride);
             bmp.Freeze();
 
             var img = new System.Windows.Controls.Image
