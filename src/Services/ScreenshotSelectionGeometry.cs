@@ -123,49 +123,49 @@ public static class ScreenshotSelectionGeometry
             return new SelectionBounds(x, y, origin.Width, origin.Height);
         }
 
-        var rx = origin.X;
-        var ry = origin.Y;
-        var r = origin.Right;
-        var bEdge = origin.Bottom;
+        var left = origin.X;
+        var top = origin.Y;
+        var right = origin.Right;
+        var bottom = origin.Bottom;
         switch (mode)
         {
             case SelectionDragMode.ResizeN:
-                ry = cy;
+                top = cy;
                 break;
             case SelectionDragMode.ResizeS:
-                bEdge = cy;
+                bottom = cy;
                 break;
             case SelectionDragMode.ResizeW:
-                rx = cx;
+                left = cx;
                 break;
             case SelectionDragMode.ResizeE:
-                r = cx;
+                right = cx;
                 break;
             case SelectionDragMode.ResizeNW:
-                rx = cx;
-                ry = cy;
+                left = cx;
+                top = cy;
                 break;
             case SelectionDragMode.ResizeNE:
-                r = cx;
-                ry = cy;
+                right = cx;
+                top = cy;
                 break;
             case SelectionDragMode.ResizeSW:
-                rx = cx;
-                bEdge = cy;
+                left = cx;
+                bottom = cy;
                 break;
             case SelectionDragMode.ResizeSE:
-                r = cx;
-                bEdge = cy;
+                right = cx;
+                bottom = cy;
                 break;
         }
 
         // Min/Max normalise a drag past the opposite edge into a flip instead of a negative size.
         // Dragging W from 100 to 170 on 100..150 gives X=150, Width=20. The result may fall below
         // 4×4 and so be invalid.
-        var minX = Math.Min(rx, r);
-        var minY = Math.Min(ry, bEdge);
-        var maxX = Math.Max(rx, r);
-        var maxY = Math.Max(ry, bEdge);
+        var minX = Math.Min(left, right);
+        var minY = Math.Min(top, bottom);
+        var maxX = Math.Max(left, right);
+        var maxY = Math.Max(top, bottom);
         return new SelectionBounds(minX, minY, maxX - minX, maxY - minY);
     }
 }
