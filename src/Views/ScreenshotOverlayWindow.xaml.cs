@@ -734,7 +734,6 @@ namespace CynoTra.Views
         private void TriggerAsyncClipboardCommit()
         {
             int gen = ++_commitGeneration;
-            int capturedGen = gen;
             var region = SelectedRegionPx;
             var annotations = _annotationController.SnapshotAnnotations();
             var frame = _activeFrame;
@@ -742,7 +741,7 @@ namespace CynoTra.Views
             double sy = CaptureScaleY;
             // Fire-and-forget. Whether the result matters is decided by the generation check after
             // the await.
-            _ = CommitSelectionInBackgroundAsync(region, annotations, sx, sy, frame, capturedGen);
+            _ = CommitSelectionInBackgroundAsync(region, annotations, sx, sy, frame, gen);
         }
 
         private async System.Threading.Tasks.Task CommitSelectionInBackgroundAsync(
