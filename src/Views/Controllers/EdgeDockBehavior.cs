@@ -144,7 +144,7 @@ public sealed class EdgeDockBehavior : IDisposable
             dpi.DpiScaleX,
             dpi.DpiScaleY);
         Rect windowRect = new Rect(_window.Left, _window.Top, _window.Width, _window.Height);
-        CurrentEdge = EdgeDockController.DetectSnapEdge(windowRect, workArea, snapThreshold: 18);
+        CurrentEdge = EdgeDockController.DetectSnapEdge(windowRect, workArea, snapThreshold: EdgeDockController.DefaultSnapThreshold);
         _settingsStore.Update(s =>
         {
             s.DefaultDockEdge = CurrentEdge;
