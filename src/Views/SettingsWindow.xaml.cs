@@ -555,8 +555,7 @@ namespace CynoTra.Views
         {
             if (_gripPetCatalog is null) return;
             var tag = (GripPetComboBox.SelectedItem as ComboBoxItem)?.Tag as string;
-            var pet = _gripPetCatalog.GetActivePet(tag);
-            GripPetPreview.Pet = pet;
+            GripPetPreview.Pet = _gripPetCatalog.GetActivePet(tag);
         }
 
         private void GripPetComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
