@@ -158,9 +158,9 @@ public static class StripColorPalette
         // rather than failing.
         var palette = AppThemeService.CurrentTheme switch
         {
-            "dark" => DarkSwatches,
-            "glass-light" => GlassLightSwatches,
-            "glass-dark" => GlassDarkSwatches,
+            AppThemeService.Dark => DarkSwatches,
+            AppThemeService.GlassLight => GlassLightSwatches,
+            AppThemeService.GlassDark => GlassDarkSwatches,
             _ => LightSwatches
         };
         // C# % keeps the sign of the dividend, so a single modulo would leave negatives negative.
