@@ -539,7 +539,7 @@ namespace CynoTra.Views
                     var label = p.IsBuiltIn ? name + suffix : name + suffix + " (.502pet)";
                     GripPetComboBox.Items.Add(new ComboBoxItem { Content = label, Tag = p.Id });
                 }
-                SelectComboByTag(GripPetComboBox, selectedPetId ?? "dots");
+                SelectComboByTag(GripPetComboBox, selectedPetId ?? GripPetDefinition.ClassicDotsId);
                 SyncGripPetPreview();
             }
             finally
