@@ -19,8 +19,8 @@ public sealed class GripPetGrowthService : IGripPetGrowthService
     private const int MaxCustomNameLength = 24;
     private const long SaveThrottleMs = 2500;
 
-    private const int MaxLevel = 99;
-    private const int IconUnlockLevel = 5;
+    public const int MaxLevel = 99;
+    public const int IconUnlockLevel = 5;
     private const long FeatureXpCooldownMs = 2000;
     private const double XpPerFeatureUse = 10;
     private const double XpPerFeedClick = 3;

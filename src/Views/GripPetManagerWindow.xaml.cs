@@ -148,7 +148,7 @@ namespace CynoTra.Views
                 StageLevelText.Text = $"Lv.{_activeSnapshot.Level}";
                 CustomNameBox.Text = _activeSnapshot.CustomName;
 
-                StageXpText.Text = _activeSnapshot.Level >= 99
+                StageXpText.Text = _activeSnapshot.Level >= GripPetGrowthService.MaxLevel
                     ? "MAX"
                     : $"{Math.Floor(_activeSnapshot.CurrentLevelXp):0} / {Math.Ceiling(_activeSnapshot.NextLevelXp):0} XP";
 
@@ -214,7 +214,7 @@ namespace CynoTra.Views
             else
             {
                 AppIconActionBtn.IsEnabled = false;
-                AppIconActionBtn.Content = F("Str_BtnAppIconLockedFmt", 5);
+                AppIconActionBtn.Content = F("Str_BtnAppIconLockedFmt", GripPetGrowthService.IconUnlockLevel);
                 AppIconActionBtn.ClearValue(BackgroundProperty);
                 AppIconActionBtn.ClearValue(BorderBrushProperty);
                 AppIconActionBtn.ClearValue(ForegroundProperty);

@@ -105,7 +105,7 @@ namespace CynoTra.Views.Controllers
 
             if (!_growth.IsAppIconUnlocked(pet.Id))
             {
-                feedbackMessage = AppLocalization.F("Str_AppIconLockedHintFmt", 5);
+                feedbackMessage = AppLocalization.F("Str_AppIconLockedHintFmt", GripPetGrowthService.IconUnlockLevel);
                 return false;
             }
 

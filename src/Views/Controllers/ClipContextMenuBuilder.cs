@@ -210,7 +210,7 @@ public static class ClipContextMenuBuilder
                 // This is a disabled, label-only entry shown while the icon is locked.
                 menu.Items.Add(new MenuItem
                 {
-                    Header = AppLocalization.F("Str_PetMenuAppIconLockedFmt", 5),
+                    Header = AppLocalization.F("Str_PetMenuAppIconLockedFmt", GripPetGrowthService.IconUnlockLevel),
                     IsEnabled = false
                 });
             }
@@ -330,7 +330,7 @@ public static class ClipContextMenuBuilder
 
         // Level 99 or above shows "MAX". Otherwise the current XP is floored and the next-level XP
         // is ceiled, so 12.7 and 49.2 give "12 / 50 XP".
-        var statusText = snap.Level >= 99
+        var statusText = snap.Level >= GripPetGrowthService.MaxLevel
             ? "MAX"
             : $"{Math.Floor(snap.CurrentLevelXp):0} / {Math.Ceiling(snap.NextLevelXp):0} XP";
         var xpRow = new TextBlock
