@@ -15,8 +15,8 @@ public interface IGripPetGrowthService
     void SetCustomName(string petId, string? customName);
     bool IsAppIconUnlocked(string? petId);
     GripPetGrowthSnapshot RecordFeatureUse(GripPetDefinition pet, long? nowUtcMs = null);
-    GripPetGrowthSnapshot RecordFeed(GripPetDefinition pet, bool isFullMilestone, long? nowUtcMs = null);
-    GripPetGrowthSnapshot RecordPet(GripPetDefinition pet, bool isBlissMilestone, long? nowUtcMs = null);
+    GripPetGrowthSnapshot RecordFeed(GripPetDefinition pet, bool satisfiedBonus, long? nowUtcMs = null);
+    GripPetGrowthSnapshot RecordPet(GripPetDefinition pet, bool satisfiedBonus, long? nowUtcMs = null);
     void ApplyDecayIfNeeded(string? activePetId, long? nowUtcMs = null);
     void Flush();
 }

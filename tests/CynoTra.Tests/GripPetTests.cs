@@ -85,10 +85,10 @@ public sealed class GripPetTests : IDisposable
 
         growth.RecordFeatureUse(cat, t0);
         Assert.Equal(10, growth.RecordFeatureUse(cat, t0 + 1999).TotalXp); // within the cooldown
-        growth.RecordFeed(cat, isFullMilestone: false, t0 + 3000);
-        growth.RecordFeed(cat, isFullMilestone: true, t0 + 4000);
-        growth.RecordPet(cat, isBlissMilestone: false, t0 + 5000);
-        var snapshot = growth.RecordPet(cat, isBlissMilestone: true, t0 + 6000);
+        growth.RecordFeed(cat, satisfiedBonus: false, t0 + 3000);
+        growth.RecordFeed(cat, satisfiedBonus: true, t0 + 4000);
+        growth.RecordPet(cat, satisfiedBonus: false, t0 + 5000);
+        var snapshot = growth.RecordPet(cat, satisfiedBonus: true, t0 + 6000);
         Assert.Equal(10 + 3 + 7 + 1.5 + 4.5, snapshot.TotalXp);
         Assert.Equal((2, 6.0, 48.0), (snapshot.Level, snapshot.CurrentLevelXp, snapshot.NextLevelXp));
         Assert.Equal((2, 2, 1), (snapshot.FeedCount, snapshot.PetCount, snapshot.FeatureUseCount));

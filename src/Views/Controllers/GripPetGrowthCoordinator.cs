@@ -75,30 +75,30 @@ public sealed class GripPetGrowthCoordinator : IDisposable
         switch (kind)
         {
             case GripPetGlowKind.FeedStep:
-                _growth.RecordFeed(active, isFullMilestone: false);
+                _growth.RecordFeed(active, satisfiedBonus: false);
                 break;
 
-            // Satisfied and the full milestone both count as a milestone feed. Only the milestone
+            // Satisfied and the full milestone both earn the satisfied bonus. Only the milestone
             // also shows a toast.
             case GripPetGlowKind.FeedSatisfied:
-                _growth.RecordFeed(active, isFullMilestone: true);
+                _growth.RecordFeed(active, satisfiedBonus: true);
                 break;
 
             case GripPetGlowKind.FeedFullMilestone:
-                _growth.RecordFeed(active, isFullMilestone: true);
+                _growth.RecordFeed(active, satisfiedBonus: true);
                 NotifyMoodMilestone(active, isFull: true);
                 break;
 
             case GripPetGlowKind.PetStep:
-                _growth.RecordPet(active, isBlissMilestone: false);
+                _growth.RecordPet(active, satisfiedBonus: false);
                 break;
 
             case GripPetGlowKind.PetSatisfied:
-                _growth.RecordPet(active, isBlissMilestone: true);
+                _growth.RecordPet(active, satisfiedBonus: true);
                 break;
 
             case GripPetGlowKind.PetBlissMilestone:
-                _growth.RecordPet(active, isBlissMilestone: true);
+                _growth.RecordPet(active, satisfiedBonus: true);
                 NotifyMoodMilestone(active, isFull: false);
                 break;
         }
