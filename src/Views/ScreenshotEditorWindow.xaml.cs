@@ -18,11 +18,11 @@ namespace CynoTra.Views
 {
     public partial class ScreenshotEditorWindow : Window
     {
+        private readonly ScreenshotCacheEntry _entry;
         /// <summary>
         /// Holds the original decoded pixels. Annotations and frame stay separate and are only
         /// merged into a copy by RenderCurrentImage.
         /// </summary>
-        private readonly ScreenshotCacheEntry _entry;
         private readonly byte[] _rawBgraPixels;
         private readonly int _pixelWidth;
         private readonly int _pixelHeight;
