@@ -90,8 +90,8 @@ namespace CynoTra.Services
             return preview;
         }
 
-        // Bytes de texto portapapeles
-        // CF_UNICODETEXT: UTF-16 LE + terminador UTF-16 nulo explícito.
+        // Clipboard text bytes
+        // CF_UNICODETEXT: UTF-16 LE plus an explicit UTF-16 null terminator.
 
         public static byte[] EncodeUnicodeClipboardBytes(string text){
             // "hello" encodes to 12 bytes: 5 chars plus the terminator, at 2 bytes each.

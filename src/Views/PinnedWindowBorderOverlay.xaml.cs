@@ -5,7 +5,7 @@ using CynoTra.Native;
 namespace CynoTra.Views;
 
 /// <summary>
-/// ピン留めウィンドウ外周の視覚的な境界表示。外側の環を赤にしつつ枠自体は完全透過（ヒットテスト無効）。
+/// The visible border around a pinned window: a red outer ring, while the frame itself lets every click through (no hit testing).
 /// </summary>
 public partial class PinnedWindowBorderOverlay : Window
 {
@@ -46,7 +46,7 @@ public partial class PinnedWindowBorderOverlay : Window
         if (IsVisible) Hide();
     }
 
-    /// <summary>表示中なら対象の位置とサイズに合わせて再配置する。</summary>
+    /// <summary>While shown, moves and sizes the overlay to match the target window.</summary>
     public void FastMoveIfVisible(IntPtr targetHwnd)
     {
         // Only moves an overlay that is already shown; it never shows it.
@@ -102,7 +102,7 @@ public partial class PinnedWindowBorderOverlay : Window
 
         if (x == _lastX && y == _lastY && w == _lastW && h == _lastH)
         {
-            return; // サイズも座標も前回と同じなら再配置を省く。
+            return; // Same size and position as last time, so there is nothing to move.
         }
 
         var sizeChanged = w != _lastW || h != _lastH;
