@@ -1402,12 +1402,12 @@ var legacyIds = new List<long>();
                 // 0, so each imported row is appended after the current maximum in the backup's
                 // own order.
                 var favoriteSelect = hasFavorite ? "is_favorite" : "0";
-                var sortOrderSelect = hasSortOrder ? "ORDER BY sort_order ASC, created_at ASC, id ASC" : "ORDER BY created_at ASC, id ASC";
+                var orderByClause = hasSortOrder ? "ORDER BY sort_order ASC, created_at ASC, id ASC" : "ORDER BY created_at ASC, id ASC";
                 itemsCmd.CommandText =
                 @"SELECT id, app_key, profile_key, content_type, title, note, preview_text, plain_text,
                        thumbnail_png, meta_json, content_hash, pin_scope, pin_order, total_bytes,
                        created_at, updated_at, use_count, " + favoriteSelect + @", 0
-                  FROM clip_items " + sortOrderSelect + @";";
+                  FROM clip_items " + orderByClause + @";";
                 using var ir = itemsCmd.ExecuteReader();
 
                 while (ir.Read())
